@@ -583,9 +583,10 @@ namespace VeltaTra
         }
         /// <summary>
         /// Same order as InitializeModern. Setup opens automatically only when no store is
-        /// configured. RefreshPrinters ignores a second call while one is still running.
+        /// configured, after the first printer query, so Setup lists the printers. RefreshPrinters
+        /// ignores a second call while one is still running.
         /// </summary>
-        private void OnShown(object sender, EventArgs e) { RefreshPrinters(); RefreshStores(); RefreshDailyStats(); RecoverSavedBatch(); _printerRefreshTimer.Start(); if (_config.Stores.Count == 0) OpenSetup(this, EventArgs.Empty); }
+        private async void OnShown(object sender, EventArgs e) { Task printers = RefreshPrinters(); RefreshStores(); RefreshDailyStats(); RecoverSavedBatch(); _printerRefreshTimer.Start(); if (_config.Stores.Count == 0) { await printers; OpenSetup(this, EventArgs.Empty); } }
         /// <summary>
         /// Restores the plan saved by the batch service. The summary and label import are not
         /// restored, which limits what OpenProductionPlan can do with this batch. A saved plan
@@ -624,7 +625,7 @@ namespace VeltaTra
         /// may close while the query runs, hence the IsDisposed check after the await. The finally
         /// block clears the flag even on that early return.
         /// </summary>
-        private async void RefreshPrinters()
+        private async Task RefreshPrinters()
         {
             if (_printerRefreshInProgress || IsDisposed) return;
             _printerRefreshInProgress = true;

@@ -64,38 +64,6 @@ namespace VeltaTra
             }
         }
 
-        private async System.Threading.Tasks.Task LoadBackground()
-        {
-            try
-            {
-                var bytes = await StudioBridge.HiResBackground(_model.BackgroundPath);
-                _baseImage = StudioBridge.Source(bytes);
-            }
-            catch
-            {
-                await System.Threading.Tasks.Task.Yield();
-                // If loading the high-resolution background fails for any reason, the local
-                // background is used instead.
-                _baseImage = PersonalizationService.Background(_model.BackgroundPath);
-            }
-        }
-
-        private async System.Threading.Tasks.Task LoadPrinters()
-        {
-            try
-            {
-                var names = await StudioBridge.Printers();
-                this.Get<System.Windows.Controls.ComboBox>("Printer").ItemsSource = names;
-                this.Get<System.Windows.Controls.ComboBox>("Printer").SelectedItem = StudioBridge.DefaultPrinter(names);
-            }
-            catch (System.Exception ex)
-            {
-                // If listing fails, only a status message is shown, and the printer list keeps
-                // whatever it held.
-                Status("Não consegui listar as impressoras: " + ex.Message);
-            }
-        }
-
         private void FitPage()
         {
             // Below 60 pixels, subtracting the margin would leave nearly nothing or a negative

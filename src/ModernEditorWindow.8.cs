@@ -96,24 +96,7 @@ namespace VeltaTra
             }
             try
             {
-                BitmapSource guide = await Task.Run(() => ModernUi.PdfWork(() =>
-                {
-                    if (PdfPrintService.GetPageCount(path) != 1) throw new InvalidDataException("Escolha um PDF A4 com uma página para esta etapa.");
-                    PdfiumNative.EnsureLoaded();
-                    IntPtr document = PdfiumNative.LoadDocument(path);
-                    IntPtr page = IntPtr.Zero;
-                    try
-                    {
-                        page = PdfiumNative.FPDF_LoadPage(document, 0);
-                        if (Math.Abs(PdfiumNative.FPDF_GetPageWidth(page) - 595) > 4 || Math.Abs(PdfiumNative.FPDF_GetPageHeight(page) - 842) > 4) throw new InvalidDataException("O modelo precisa ser uma página A4 em retrato.");
-                    }
-                    finally
-                    {
-                        if (page != IntPtr.Zero) PdfiumNative.FPDF_ClosePage(page);
-                        PdfiumNative.FPDF_CloseDocument(document);
-                    }
-                    using (Bitmap bitmap = PdfPrintService.RenderThumbnail(path, 1700, 1700)) return ModernUi.Bitmap(bitmap);
-                }));
+                BitmapSource guide = await Task.Run(() => MakeCutGuide(path));
                 // The result is dropped if a newer guide load started or the model now points to
                 // another guide.
                 if (version != _guideVersion || _model.CutGuidePath != path) return;
@@ -135,10 +118,25 @@ namespace VeltaTra
         {
             await Export(false);
         }
-        private async void OnFirstLoad()
+        private void OpenModel() { Load(); }
+        private void ChooseBase() { ChoosePdf(); }
+        private Task ExportPdfAsync() { return Export(false); }
+        private void ChooseCutGuide() { UploadCutGuide(this, null); }
+        private Task _previewLoad;
+        /// <summary>
+        /// Runs only once: the Loaded event and QaReady share the same task.
+        /// </summary>
+        private Task LoadProductPreviewAsync() { return _previewLoad ?? (_previewLoad = OnFirstLoad()); }
+        /// <summary>
+        /// Awaits the first load without waiting for Loaded, which fires only after Show.
+        /// </summary>
+        internal async Task QaReady()
         {
-            // Runs only once, even if the load event fires again.
-            if (_loaded) return;
+            await LoadProductPreviewAsync();
+            if (_baseImage == null) throw new InvalidDataException(Get<TextBlock>("Status").Text);
+        }
+        private async Task OnFirstLoad()
+        {
             _loaded = true;
             SetSampleInputs();
             RefreshLayers(null);

@@ -10,6 +10,8 @@ namespace VeltaTra
         [STAThread]
         private static void Main(string[] args)
         {
+            // The production desk is WinForms only; any other start opens the evaluation demo.
+            if (args.Length == 1 && args[0] == "--central") { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new MainForm()); return; }
             EvaluationDemo.Run(args);
         }
 

@@ -360,12 +360,8 @@ namespace VeltaTra
                 using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
                 {
                     graphics.Clear(System.Drawing.Color.White);
-                    // The HDC must be released before the Graphics is disposed, so release sits in
-                    // its own finally.
-                    IntPtr deviceContext = graphics.GetHdc();
                     // Flag 1 (FPDF_ANNOT) also draws annotations.
-                    try { PdfiumNative.FPDF_RenderPage(deviceContext, page, left, top, bitmapWidth, bitmapHeight, normalizedRotation / 90, 1); }
-                    finally { graphics.ReleaseHdc(deviceContext); }
+                    using (System.Drawing.Bitmap rendered = PdfPrintService.RenderPage(page, bitmapWidth, bitmapHeight, normalizedRotation / 90, 1)) graphics.DrawImage(rendered, left, top, bitmapWidth, bitmapHeight);
                 }
                 return bitmap;
             }
