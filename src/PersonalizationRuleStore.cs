@@ -20,9 +20,7 @@ namespace VeltaTra
         /// ones.
         /// </summary>
         internal PersonalizationRuleStore()
-            : this(Path.Combine(string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("VELTATRA_RUNTIME"))
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LotePrintIntegracaoTeste")
-                : Environment.GetEnvironmentVariable("VELTATRA_RUNTIME"), "vinculo-sku.json"))
+            : this(Path.Combine(Environment.GetEnvironmentVariable("VELTATRA_RUNTIME") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LotePrintIntegracaoTeste"), "vinculo-sku.json"))
         {
         }
 

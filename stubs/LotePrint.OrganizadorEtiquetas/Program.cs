@@ -12,8 +12,8 @@ namespace VeltaTra.Stubs
     internal static class Program
     {
         /// <summary>
-        /// Exit codes: 0 handoff written, 1 no producao.json, 2 missing arguments, 3 handoff not
-        /// written. Only exit code 0 leaves a handoff file behind.
+        /// Exit codes: 0 handoff written, 1 no producao.json, 2 missing arguments. Only exit code 0
+        /// leaves a handoff file behind.
         /// </summary>
         private static int Main(string[] args)
         {
@@ -33,30 +33,21 @@ namespace VeltaTra.Stubs
             };
             // LotePrint reads the handoff as soon as it exists, so it is written to a temporary
             // file in the same folder and then renamed into place.
-            string target = Path.GetFullPath(handoff), temp = null;
-            try {
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                temp = Path.Combine(Path.GetDirectoryName(target), Path.GetFileName(target) + "." + Guid.NewGuid().ToString("N") + ".tmp");
-                File.WriteAllText(temp, new JavaScriptSerializer().Serialize(data), new UTF8Encoding(false));
-                File.Move(temp, target);
-            } catch (Exception ex) {
-                Console.Error.WriteLine("Não foi possível gravar o retorno para o LotePrint: " + ex.Message);
-                try { if (temp != null && File.Exists(temp)) File.Delete(temp); } catch { }
-                return 3;
-            }
+            string target = Path.GetFullPath(handoff), temp = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            File.WriteAllText(temp, new JavaScriptSerializer().Serialize(data), new UTF8Encoding(false));
+            File.Move(temp, target);
             Console.WriteLine("Retorno gravado para o LotePrint: " + target);
             return 0;
         }
 
         /// <summary>
-        /// Value of "--loteprint-&lt;name&gt;=value", or null when absent. Surrounding quotes are
-        /// trimmed in case the launcher passed them through unchanged.
+        /// Value of "--loteprint-&lt;name&gt;=value", or null when absent.
         /// </summary>
         private static string Argument(string[] args, string name)
         {
             string prefix = "--loteprint-" + name + "=";
             foreach (var arg in args)
-                if (arg.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return arg.Substring(prefix.Length).Trim('"');
+                if (arg.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return arg.Substring(prefix.Length);
             return null;
         }
     }
