@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -6,7 +7,9 @@ namespace VeltaTra
 {
     /// <summary>
     /// PDFium calls shared by the readers, the renderers and the generator. "pdfium.dll" is mapped
-    /// to the native library of the machine by LotePrint.exe.config. The attachment functions take
+    /// to the native library of the machine by LotePrint.exe.config under Mono; on Windows
+    /// EnsureLoaded loads it from the x86, x64 or arm64 folder beside the exe first, and every
+    /// DllImport of that name binds to the module already loaded. The attachment functions take
     /// C "unsigned long", 64 bits on Linux, hence UIntPtr behind the uint wrappers.
     /// </summary>
     internal static class PdfiumNative
@@ -14,7 +17,15 @@ namespace VeltaTra
         private static readonly object Sync = new object();
         private static bool _loaded;
 
-        internal static void EnsureLoaded() { lock (Sync) { if (_loaded) return; FPDF_InitLibrary(); _loaded = true; } }
+        internal static void EnsureLoaded()
+        {
+            lock (Sync)
+            {
+                if (_loaded) return;
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) LoadLibrary(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant(), "pdfium.dll"));
+                FPDF_InitLibrary(); _loaded = true;
+            }
+        }
 
         /// <summary>Paths go as UTF-8, so accented names open too. IntPtr.Zero on failure.</summary>
         internal static IntPtr LoadDocument(string path) { return FPDF_LoadDocument(Encoding.UTF8.GetBytes(path + "\0"), null); }
@@ -27,6 +38,7 @@ namespace VeltaTra
             written = (uint)Math.Min(size.ToUInt64(), uint.MaxValue); return ok;
         }
 
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)] private static extern IntPtr LoadLibrary(string path);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] private static extern void FPDF_InitLibrary();
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] private static extern IntPtr FPDF_LoadDocument(byte[] path, string password);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "FPDFAttachment_GetName")] private static extern UIntPtr GetName(IntPtr attachment, IntPtr buffer, UIntPtr length);

@@ -10,9 +10,18 @@ namespace VeltaTra
         [STAThread]
         private static void Main(string[] args)
         {
-            // The production desk is WinForms only; any other start opens the evaluation demo.
+            // The production desk is WinForms only; "--personalizado" opens the personalization
+            // copy's WPF window over it, and any other start opens the evaluation demo.
             if (args.Length == 1 && args[0] == "--central") { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new MainForm()); return; }
+            if (args.Length == 1 && args[0] == "--personalizado") { RunPersonalized(); return; }
             EvaluationDemo.Run(args);
+        }
+
+        /// <summary>Kept out of Main, so Main names no WPF type and "--central" runs without WPF.</summary>
+        private static void RunPersonalized()
+        {
+            Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
+            new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose }.Run(new ModernMainWindow());
         }
 
         private static bool TestStockAllocationModel()

@@ -91,7 +91,7 @@ namespace VeltaTra
 
         private void RefreshRows()
         {
-            // The current job is kept by reference so the same row can be selected again after
+            // The current job is kept by reference so the same row can be made current again after
             // Rows.Clear.
             ProductionJob current = _grid.CurrentRow == null ? null : _grid.CurrentRow.Tag as ProductionJob;
             _grid.Rows.Clear();
@@ -104,13 +104,13 @@ namespace VeltaTra
                 _grid.Rows[index].Tag = job;
                 // Cor bem suave, sem mudar a família visual do Painel.
                 if (job.StockCopies > 0) _grid.Rows[index].DefaultCellStyle.BackColor = Color.FromArgb(230, 247, 236);
-                if (object.ReferenceEquals(job, current)) _grid.Rows[index].Selected = true;
+                if (object.ReferenceEquals(job, current)) _grid.CurrentCell = _grid.Rows[index].Cells[0];
             }
             _summary.Text = string.Format("Pedido: {0:N0} unidade(s)   |   Estoque: {1:N0}   |   Será impresso: {2:N0} folha(s)",
                 _plan.Jobs.Sum(job => job.EffectiveRequestedCopies), _plan.TotalStockUnits, _plan.TotalSheets);
             // If the previous job is gone, the first row is selected so the side panel always has
             // a row to show.
-            if (_grid.Rows.Count > 0 && _grid.SelectedRows.Count == 0) _grid.Rows[0].Selected = true;
+            if (_grid.Rows.Count > 0 && _grid.SelectedRows.Count == 0) _grid.CurrentCell = _grid.Rows[0].Cells[0];
         }
 
         private void ShowSelected()

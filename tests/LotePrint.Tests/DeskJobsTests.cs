@@ -154,6 +154,27 @@ namespace VeltaTra.Tests
             Assert.Equal(expected, Encoding.UTF8.GetString(bytes, 3, bytes.Length - 3));
         }
 
+        [Fact]
+        public void StockButtonsActOnTheRowJustEdited()
+        {
+            var plan = new ProductionPlan();
+            plan.Jobs.Add(new ProductionJob { PrinterName = "Impressora A", Sku = "Maleta Frozen", PdfPath = Path.Combine(_folder, "frozen.pdf"), Copies = 7, RequestedCopies = 10, StockCopies = 3, PagesPerCopy = 1 });
+            plan.Jobs.Add(new ProductionJob { PrinterName = "Impressora B", Sku = "Milk Bob", PdfPath = Path.Combine(_folder, "bob.pdf"), Copies = 20, RequestedCopies = 20, PagesPerCopy = 1 });
+            using (var form = new StockAllocationForm(plan, new[] { "Impressora A", "Impressora B" }, new ProductionBatchService()))
+            {
+                form.Show();
+                Application.DoEvents();
+                DataGridView grid = All(form).OfType<DataGridView>().Single();
+                grid.CurrentCell = grid.Rows[1].Cells[0];
+                All(form).OfType<NumericUpDown>().Single().Value = 7;
+                All(form).OfType<Button>().Single(b => b.Text == "Aplicar nesta linha").PerformClick();
+                Assert.Equal(7, plan.Jobs[1].StockCopies);
+                All(form).OfType<Button>().Single(b => b.Text == "Zerar estoque").PerformClick();
+                Assert.Equal(new[] { "3|7", "0|20" }, plan.Jobs.Select(j => j.StockCopies + "|" + j.Copies));
+                form.Close();
+            }
+        }
+
         /// <summary>
         /// Writes lote.pdf and a valid producao.json beside it: two Shopee orders, 1 × 20 Maleta
         /// Frozen and 2 × 10 Milk Bob Esponja.
