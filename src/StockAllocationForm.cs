@@ -91,8 +91,8 @@ namespace VeltaTra
 
         private void RefreshRows()
         {
-            // The current job is kept by reference so the same row can be made current again after
-            // Rows.Clear.
+            // The current job is kept by reference so the same row can be made current again
+            // after Rows.Clear.
             ProductionJob current = _grid.CurrentRow == null ? null : _grid.CurrentRow.Tag as ProductionJob;
             _grid.Rows.Clear();
             foreach (ProductionJob job in _plan.Jobs)
