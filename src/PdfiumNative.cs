@@ -38,7 +38,7 @@ namespace VeltaTra
             written = (uint)Math.Min(size.ToUInt64(), uint.MaxValue); return ok;
         }
 
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)] private static extern IntPtr LoadLibrary(string path);
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern IntPtr LoadLibrary(string path);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] private static extern void FPDF_InitLibrary();
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] private static extern IntPtr FPDF_LoadDocument(byte[] path, string password);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "FPDFAttachment_GetName")] private static extern UIntPtr GetName(IntPtr attachment, IntPtr buffer, UIntPtr length);
