@@ -100,7 +100,9 @@ namespace VeltaTra
                     {
                         using (var stream = File.OpenRead(legacyPath))
                         {
-                            return (AppConfig)new XmlSerializer(typeof(AppConfig)).Deserialize(stream);
+                            var legacy = (AppConfig)new XmlSerializer(typeof(AppConfig)).Deserialize(stream);
+                            legacy.Normalize();
+                            return legacy;
                         }
                     }
                     catch

@@ -340,7 +340,7 @@ namespace VeltaTra
                 .ToList();
             if (blockingWarnings.Count > 0)
             {
-                string examples = string.Join("\n", blockingWarnings.Take(5).Select(warning => "• " + (warning.message ?? warning.code ?? "Aviso sem descrição")));
+                string examples = string.Join("\n", blockingWarnings.Take(5).Select(warning => "• " + (warning == null ? "Aviso sem descrição" : warning.message ?? warning.code ?? "Aviso sem descrição")));
                 throw new InvalidDataException("O Organizador marcou pendências que precisam ser corrigidas antes da impressão:\n\n" + examples);
             }
         }

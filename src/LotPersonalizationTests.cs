@@ -174,7 +174,8 @@ namespace VeltaTra
             Check(rebuilt.Single(r => r.Key == rows[1].Key).Name == "Ana");
             // Restore brings back the entered data but not the reviewed flag.
             Check(!rebuilt.Single(r => r.Key == rows[1].Key).Reviewed);
-            // A corrected file yields a new key and cannot receive the old row.
+            // A corrected file keeps the key but yields a new signature, so it cannot receive the
+            // old row.
             import.Data.orders[1].items[1].totalUnits = 30;
             var corrected = LotPersonalization.Build(import, "Loja fictícia QA", memory);
             LotPersonalization.Restore(corrected, snapshot, snapshot.Store, snapshot.SourceHash);
@@ -226,13 +227,13 @@ namespace VeltaTra
                 try { LotPersonalization.ValidateForPreview(rowForPreview, template); }
                 catch (InvalidDataException) { rejected = true; }
                 Check(rejected);
-                // Directory.Delete below is not recursive and needs an empty folder. That is why
-                // these files and the rule files from ClassificationTests are removed first.
+                // These files are removed here; the finally below also removes whatever a failed
+                // check left in the folder.
                 File.Delete(templatePath); File.Delete(template.BasePdf);
             } finally {
                 if (File.Exists(path)) File.Delete(path);
                 if (File.Exists(path + ".bak")) File.Delete(path + ".bak");
-                if (Directory.Exists(folder)) Directory.Delete(folder);
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
 
             }
         }

@@ -48,6 +48,11 @@ namespace VeltaTra
         /// checks.
         /// </summary>
         private bool _organizerCorrectionMode;
+        /// <summary>
+        /// While true, StoreChanged keeps the open batch; LoadLabelProduction replaces it only
+        /// when the new batch is prepared.
+        /// </summary>
+        private bool _loadingLabelProduction;
         private bool _printerRefreshInProgress;
 
         public MainForm()
@@ -292,8 +297,9 @@ namespace VeltaTra
                     // The organizer was in front, so the main window is restored and activated
                     // before the import dialogs appear.
                     Show(); if(WindowState==FormWindowState.Minimized)WindowState=FormWindowState.Normal; Activate(); BringToFront();
+                    LabelProductionImport previousImport=_currentLabelImport;
                     LoadLabelProduction(handoff.productionJsonPath,handoff.organizedPdfPath);
-                    if(_organizerCorrectionMode) _statusLabel.Text="PDF corrigido importado. Confira novamente a Lista de Separação antes de imprimir.";
+                    if(_organizerCorrectionMode && _currentLabelImport!=previousImport) _statusLabel.Text="PDF corrigido importado. Confira novamente a Lista de Separação antes de imprimir.";
                 } catch(Exception ex){ _statusLabel.Text="O Organizador terminou, mas o retorno não pôde ser importado."; MessageBox.Show(this,ex.Message,"Falha ao receber as etiquetas",MessageBoxButtons.OK,MessageBoxIcon.Error); }
                 finally { _organizerCorrectionMode=false; DisposeOrganizerSession(); }
             } else {
@@ -314,7 +320,7 @@ namespace VeltaTra
         /// any dialog leaves the previous batch state as it was.
         /// </summary>
         private void LoadLabelProduction(string selectedPath,string organizedPdfPath) {
-            Cursor previousCursor=Cursor; Cursor=Cursors.WaitCursor; _statusLabel.Text="Validando pedidos e quantidades das etiquetas...";Application.DoEvents();
+            Cursor previousCursor=Cursor; Cursor=Cursors.WaitCursor; _statusLabel.Text="Validando pedidos e quantidades das etiquetas...";Application.DoEvents(); _loadingLabelProduction=true;
             try {
                 StoreConfig selectedStore=_config.Stores.FirstOrDefault(store=>String.Equals(store.Name,Convert.ToString(_storeCombo.SelectedItem),StringComparison.OrdinalIgnoreCase)); if(selectedStore==null)throw new InvalidOperationException("A loja selecionada não foi encontrada na configuração.");
                 string productionJsonPath=selectedPath; bool importedPdf=String.Equals(Path.GetExtension(selectedPath),".pdf",StringComparison.OrdinalIgnoreCase);
@@ -327,8 +333,8 @@ namespace VeltaTra
                 LabelProductionImport import=LabelProductionJsonService.Read(productionJsonPath); if(importedPdf){ int sourcePages=PdfPrintService.GetPageCount(selectedPath); if(sourcePages!=import.OrderCount)throw new InvalidDataException(String.Format("O PDF organizado selecionado possui {0:N0} página(s), mas o producao.json encontrado na pasta possui {1:N0} pedido(s).\n\nEsses arquivos pertencem a lotes diferentes. Para evitar imprimir o lote errado, a importação foi bloqueada. Processe novamente as etiquetas pelo botão 'Processar etiquetas' ou coloque o producao.json correto junto do PDF organizado.",sourcePages,import.OrderCount));}
                 ConfigurePreviewPdf(import,productionJsonPath,organizedPdfPath);
                 // If the JSON names a configured store other than the selected one, that store is
-                // used instead. Selecting it can raise StoreChanged, which discards any batch
-                // still open for a different store.
+                // used instead. The batch still open for a different store is discarded only
+                // when this import is prepared below.
                 StoreConfig embeddedStore=_config.Stores.FirstOrDefault(configured=>LabelProductionJsonService.StoreNamesMatch(configured.Name,import.Data.storeName)); if(embeddedStore!=null && !LabelProductionJsonService.StoreNamesMatch(selectedStore.Name,import.Data.storeName)){selectedStore=embeddedStore;SelectStoreInMainWindow(selectedStore.Name);}
                 using(var linkReview=new SkuLinkReviewForm(import.Summary,selectedStore,_skuCatalogService,_config.Stores)){if(linkReview.ShowDialog(this)!=DialogResult.OK)return;selectedStore=linkReview.SelectedStore;}
                 if(selectedStore==null)return;
@@ -358,6 +364,7 @@ namespace VeltaTra
                         return;
                     }
                 }
+                if(_currentStore!=null && !String.Equals(_currentStore.Name,selectedStore.Name,StringComparison.OrdinalIgnoreCase)) ResetCurrentBatch();
                 _currentLabelImport=import;
                 // Every load clears the separation approval, including a corrected re-import, so
                 // the picking list must be checked again before printing. The history entry is
@@ -366,7 +373,7 @@ namespace VeltaTra
                 _statusLabel.Text=_currentPlan!=null && _currentPlan.UnresolvedSkus.Count>0 ? String.Format("Etiquetas lidas: {0:N0} folhas. Ainda faltam {1:N0} vínculo(s) de PDF.",import.TotalUnits,_currentPlan.UnresolvedSkus.Count) : String.Format("Etiquetas conferidas: {0:N0} pedidos e {1:N0} folhas. Agora confira a Lista de Separação.",import.OrderCount,import.TotalUnits);
                 if(import.InformationalWarnings>0) _statusLabel.Text+=String.Format(" {0} pedido(s) usaram o código UP como identificação.",import.InformationalWarnings);
             } catch(Exception ex){ _statusLabel.Text="Não foi possível importar a produção das etiquetas.";MessageBox.Show(this,ex.Message,"Importação bloqueada",MessageBoxButtons.OK,MessageBoxIcon.Error);}
-            finally{Cursor=previousCursor;}
+            finally{Cursor=previousCursor;_loadingLabelProduction=false;if(_currentStore!=null)SelectStoreInMainWindow(_currentStore.Name);}
         }
 
         /// <summary>
@@ -515,11 +522,12 @@ namespace VeltaTra
 
         /// <summary>
         /// Choosing a store other than the batch's store discards the batch, including the saved
-        /// copy used for recovery at startup.
+        /// copy used for recovery at startup. A label import in progress leaves that to
+        /// LoadLabelProduction.
         /// </summary>
         private void StoreChanged(object sender,EventArgs e) {
             string selectedStore=Convert.ToString(_storeCombo.SelectedItem);
-            if(_currentStore!=null && !String.Equals(_currentStore.Name,selectedStore,StringComparison.OrdinalIgnoreCase))
+            if(!_loadingLabelProduction && _currentStore!=null && !String.Equals(_currentStore.Name,selectedStore,StringComparison.OrdinalIgnoreCase))
                 ResetCurrentBatch();
             RefreshDailyStats();
         }

@@ -17,6 +17,7 @@ namespace VeltaTra
         private readonly Label _totalLabel;
         private readonly Label _progressLabel;
         private readonly Button _printButton;
+        private readonly Panel _toolbar;
         private readonly PrintHistoryService _historyService;
         private readonly AppConfig _config;
         private readonly List<ManualPdfItem> _items;
@@ -74,7 +75,7 @@ namespace VeltaTra
             actions.Controls.Add(_printButton);
             header.Controls.AddRange(new Control[] { title, subtitle, actions });
 
-            var toolbar = new Panel { Dock = DockStyle.Top, Height = 104, BackColor = System.Drawing.Color.White, Padding = new Padding(14), AutoScroll = true, AutoScrollMinSize = new System.Drawing.Size(720, 96) };
+            _toolbar = new Panel { Dock = DockStyle.Top, Height = 104, BackColor = System.Drawing.Color.White, Padding = new Padding(14), AutoScroll = true, AutoScrollMinSize = new System.Drawing.Size(720, 96) };
             var addArquivosBtn = new Button { Text = "Adicionar PDFs da loja...", Location = new System.Drawing.Point(14, 14), Size = new System.Drawing.Size(180, 34) };
             addArquivosBtn.Click += SearchStorePdfs;
             var addButton = new Button { Text = "Adicionar PDF externo...", Location = new System.Drawing.Point(204, 14), Size = new System.Drawing.Size(175, 34) };
@@ -89,7 +90,7 @@ namespace VeltaTra
             preferencesButton.Click += OpenSelectedPrinterPreferences;
             var splitButton = new Button { Text = "Dividir PDF entre impressoras...", Location = new System.Drawing.Point(459, 56), Size = new System.Drawing.Size(245, 34) };
             splitButton.Click += SplitSelectedAcrossPrinters;
-            toolbar.Controls.AddRange(new Control[] { addArquivosBtn, addButton, copiesButton, removeButton, autoButton, preferencesButton, splitButton });
+            _toolbar.Controls.AddRange(new Control[] { addArquivosBtn, addButton, copiesButton, removeButton, autoButton, preferencesButton, splitButton });
 
             _grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false, AutoGenerateColumns = false, BackgroundColor = System.Drawing.Color.White, BorderStyle = BorderStyle.None, MultiSelect = true, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect };
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Pdf", HeaderText = "Arquivo PDF", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, MinimumWidth = 260, ReadOnly = true });
@@ -148,7 +149,7 @@ namespace VeltaTra
             // header, toolbar and footer.
             Controls.Add(_grid);
             Controls.Add(footer);
-            Controls.Add(toolbar);
+            Controls.Add(_toolbar);
             Controls.Add(header);
             CancelButton = close;
             FormClosing += PreventClosingWhilePrinting;
@@ -600,6 +601,8 @@ namespace VeltaTra
 
             _isPrinting = true;
             _printButton.Enabled = false;
+            // The queue buttons change _items, which the loop below walks across each await.
+            _toolbar.Enabled = false;
             Cursor = Cursors.WaitCursor;
             var sentCount = 0;
             var failedCount = 0;
@@ -609,6 +612,11 @@ namespace VeltaTra
             {
                 foreach (var item in _items)
                 {
+                    // Items sent by an earlier run of this window are not sent again.
+                    if (item.Status == "Enviado")
+                    {
+                        continue;
+                    }
                     var itemCompleted = false;
 
                     // The same item is sent again until it succeeds or the operator picks Ignore
@@ -631,12 +639,10 @@ namespace VeltaTra
                             var pdfPath = item.Path;
                             var printerName = item.PrinterName;
                             var copies = item.Copies;
-                            // HashSet.Add returns true only the first time a printer appears in
-                            // this run, so PreparePrinterForFirstJob runs once per printer, and
-                            // the same flag tells Print that this is that printer's first job. A
-                            // retry after a failure does not prepare the printer again, because
-                            // its name is already in the set.
-                            var prepare = preparedPrinters.Add(printerName);
+                            // A printer enters the set only after its first send succeeds, so
+                            // PreparePrinterForFirstJob runs until one job reached that printer,
+                            // and the same flag tells Print that this is that printer's first job.
+                            var prepare = !preparedPrinters.Contains(printerName);
                             await Task.Run(() =>
                             {
                                 if (prepare)
@@ -645,6 +651,7 @@ namespace VeltaTra
                                 }
                                 PdfPrintService.Print(pdfPath, printerName, copies, prepare);
                             });
+                            preparedPrinters.Add(printerName);
                             item.Status = "Enviado";
                             SaveHistory(item, waste, "Enviado", string.Empty);
                             sentCount++;
@@ -685,9 +692,10 @@ namespace VeltaTra
             {
                 Cursor = Cursors.Default;
                 _isPrinting = false;
-                // This is true if at least one PDF was sent, even when the queue was aborted or
-                // some items failed.
-                Printed = sentCount > 0;
+                _toolbar.Enabled = true;
+                // This is true once at least one PDF was sent by any run, even when the queue was
+                // aborted or some items failed.
+                Printed = Printed || sentCount > 0;
                 UpdateTotals();
             }
 

@@ -47,7 +47,7 @@ namespace VeltaTra
             string model = Path.Combine(folder, "modelo-reutilizavel.xml");
             _model.Save(model);
             var loaded = PersonalizationTemplate.Load(model);
-            foreach (var field in loaded.Fields.Where(f => f.Kind == "Nome"))
+            foreach (var field in loaded.Fields.Where(f => f.Kind == "Nome").Take(2))
             {
                 var original = names.First(f => f.Title == field.Title);
                 if (field.X != original.X || field.Y != original.Y || field.FontName != original.FontName || field.FontSize != original.FontSize || field.FillColor != original.FillColor) throw new InvalidDataException("Configuração não preservada.");

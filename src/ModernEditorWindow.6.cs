@@ -12,7 +12,7 @@ using System.Xml.Serialization;
 namespace VeltaTra {
     internal sealed partial class ModernEditorWindow : Window {
         void Duplicate() {
-            if (Selected.Length == 0) return;
+            if (!Selected.Any(f => !f.Locked)) return;
             Remember();
             PersonalizationField[] fields = CopyFields(Selected.Where(f => !f.Locked).ToArray(), 6);
             MarkEdited(); RefreshLayers(fields);

@@ -62,6 +62,8 @@ namespace VeltaTra
                 }
                 catch (Exception ex)
                 {
+                    // A newer load superseded this one, so its failure is dropped too.
+                    if (documentVersion != _documentVersion) return;
                     // Clear the old background so the preview never shows art from a different
                     // file after a failure.
                     _baseImage = null;
@@ -71,8 +73,8 @@ namespace VeltaTra
             }
             finally
             {
-                _busy = false;
-                UpdateButtons();
+                // Only the latest load clears the busy state, since a newer one may still run.
+                if (documentVersion == _documentVersion) { _busy = false; UpdateButtons(); }
             }
         }
         private async void EnsureGuideLoaded()

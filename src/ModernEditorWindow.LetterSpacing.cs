@@ -165,7 +165,7 @@ namespace VeltaTra {
                     byte alpha=red>green+45 && red>blue+45 ? (byte)0 : (byte)((255-Math.Max(red,Math.Max(green,blue)))*pixels[i+3]/255);
                     // Every pixel gets the same colour and only alpha varies. Bytes are in B,G,R,A
                     // order, matching both Format32bppArgb memory and Bgra32.
-                    pixels[i]=255; pixels[i+1]=105; pixels[i+2]=10; pixels[i+3]=alpha; }
+                    pixels[i]=10; pixels[i+1]=105; pixels[i+2]=255; pixels[i+3]=alpha; }
                 var result=BitmapSource.Create(w,h,96,96,PixelFormats.Bgra32,null,pixels,w*4);
                 result.Freeze(); return result; }
             }

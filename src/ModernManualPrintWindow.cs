@@ -214,7 +214,7 @@ namespace VeltaTra
                 List<PrinterInfo> detected = await Task.Run(() => PrinterService.GetInstalledPrinters());
                 // Only configured printers that report ready are kept. When the set stays empty,
                 // NextPrinter, AutoDistribute and Split fall back to every configured printer.
-                foreach(PrinterInfo info in detected) if(info.IsReady && _printers.Contains(info.Name)) _ready.Add(info.Name);
+                foreach(PrinterInfo info in detected) if(info.IsReady && _printers.Contains(info.Name, StringComparer.OrdinalIgnoreCase)) _ready.Add(info.Name);
                 _status.Text=_printers.Count==0?"Configure as impressoras de produção na central antes de imprimir.":"Edite as cópias na tabela. Você pode escolher uma impressora por linha.";
             }
             catch(Exception ex){ _status.Text="Não foi possível consultar impressoras: "+ex.Message; }

@@ -229,8 +229,9 @@ namespace VeltaTra
             _x.Value = Clamp(_x, f.X); _y.Value = Clamp(_y, f.Y);
             _width.Value = Clamp(_width, f.Width); _height.Value = Clamp(_height, f.Height);
             _size.Value = Clamp(_size, f.FontSize); _rotation.Value = Clamp(_rotation, f.Rotation);
-            // FieldChanged keeps the stored font name when no installed font is selected.
-            _outline.Value = Clamp(_outline, f.OutlineWidth); _fonts.SelectedItem = f.FontName;
+            // A font that is not installed clears the selection, and FieldChanged then keeps the
+            // stored font name.
+            _outline.Value = Clamp(_outline, f.OutlineWidth); _fonts.SelectedIndex = _fonts.Items.IndexOf(f.FontName);
             _bold.Checked = f.Bold; _fill = Color.FromArgb(f.FillColor); _stroke = Color.FromArgb(f.OutlineColor);
             _fillButton.BackColor = _fill; _outlineButton.BackColor = _stroke;
             _loading = false;
@@ -349,8 +350,10 @@ namespace VeltaTra
 
         private void RefreshPreview()
         {
-            // No preview is rendered while a print job is being sent.
-            if (_busy || !ValidInput())
+            // No preview is rendered while a print job is being sent; the refresh waits for the
+            // next tick instead.
+            if (_busy) { _refreshTimer.Start(); return; }
+            if (!ValidInput())
             {
                 _status.Text = "Preencha nome e idade (somente o número).";
                 return;

@@ -27,7 +27,7 @@ internal static class PersonalizationReader {
         // age, with an optional unit and final "." or "!".
         var full=Regex.Match(text,@"\A(?:nome(?: da crian[cç]a)?\s*[:=\-]?\s+|nome(?: da crian[cç]a)?\s*[:=\-]\s*)?(?<n>[\p{L}][\p{L}'’\-]*(?: +[\p{L}][\p{L}'’\-]*){0,7})\s*(?:[,;|]|\s-\s)\s*(?:idade\s*[:=\-]?\s*)?(?<a>\d{1,3})\s*(?<u>anos?|meses|m[eê]s|dias?)?\s*[.!]?\z",RegexOptions.IgnoreCase);
         // A bare number is accepted as the age only when labelled "idade".
-        if(full.Success) { parsed.Name=full.Groups["n"].Value.Trim(); parsed.Age=AgeText(full); if(parsed.Name.Length>80 || int.Parse(full.Groups["a"].Value)>120){parsed.Reason="Dados fora do padrão";return parsed;} if(full.Groups["u"].Value=="" && !Regex.IsMatch(text,@"\bidade\s*[:=\-]",RegexOptions.IgnoreCase)){parsed.Reason="Idade sem identificação clara";return parsed;} parsed.Clear=true; return parsed; }
+        if(full.Success) { parsed.Name=full.Groups["n"].Value.Trim(); parsed.Age=AgeText(full); if(parsed.Name.Length>80 || int.Parse(full.Groups["a"].Value)>120){parsed.Reason="Dados fora do padrão";return parsed;} if(full.Groups["u"].Value=="" && !Regex.IsMatch(text,@"\bidade\b",RegexOptions.IgnoreCase)){parsed.Reason="Idade sem identificação clara";return parsed;} parsed.Clear=true; return parsed; }
         var nameOnly=Regex.Match(text,@"\Anome(?: da crian[cç]a)?\s*[:=\-]\s*(?<n>[\p{L}][\p{L}'’\-]*(?: +[\p{L}][\p{L}'’\-]*){0,7})\s*[.!]?\z",RegexOptions.IgnoreCase);
         if(nameOnly.Success){parsed.Name=nameOnly.Groups["n"].Value.Trim();parsed.Clear=!needsAge;parsed.Reason=needsAge?"Idade não informada":"";return parsed;}
         parsed.Reason="Formato não reconhecido com segurança"; return parsed; }

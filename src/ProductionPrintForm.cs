@@ -268,16 +268,16 @@ namespace VeltaTra
                             string printerName = job.PrinterName;
                             string pdfPath = job.PdfPath;
                             int copies = job.Copies;
-                            // HashSet.Add returns true only the first time a printer name is seen
-                            // in this run, compared case-insensitively. Preparation therefore runs
-                            // once per printer per run, and a retry after that printer's first job
-                            // failed does not prepare it again.
-                            bool prepare = preparedPrinters.Add(printerName);
+                            // A printer name enters the set, compared case-insensitively, only
+                            // after its first send in this run succeeds. Preparation therefore
+                            // runs again on a retry until one job reached that printer.
+                            bool prepare = !preparedPrinters.Contains(printerName);
                             await Task.Run(() =>
                             {
                                 if (prepare) PrinterService.PreparePrinterForFirstJob(printerName);
                                 PdfPrintService.Print(pdfPath, printerName, copies, prepare);
                             });
+                            preparedPrinters.Add(printerName);
                             job.Status = "Enviado";
                             SaveHistory(job, "Enviado", string.Empty);
                             _batchService.Save(_plan);

@@ -137,8 +137,9 @@ namespace VeltaTra
                 string orderText = row.Order ?? string.Empty;
                 Match uid = Regex.Match(orderText, @"\b(UP[A-Z0-9]{5,})\b", RegexOptions.IgnoreCase);
                 // The order ID is matched after whitespace removal because the cell may wrap it.
-                // The UP code is matched on the raw text.
-                string compactOrder = Regex.Replace(orderText, @"\s+", string.Empty);
+                // The UP code is matched on the raw text and left out of it first, so its digits
+                // never join the order ID.
+                string compactOrder = Regex.Replace(uid.Success ? orderText.Remove(uid.Index, uid.Length) : orderText, @"\s+", string.Empty);
                 Match order = Regex.Match(compactOrder, @"(2\d{5}[A-Z0-9]{8})", RegexOptions.IgnoreCase);
                 Match positionMatch = Regex.Match(row.Position ?? string.Empty, @"\d+");
                 if (!uid.Success || !order.Success || !positionMatch.Success || row.Quantity < 1) continue;

@@ -110,16 +110,16 @@ namespace VeltaTra
         private void RemoveStore(object sender, EventArgs e)
         {
             if (_storeGrid.SelectedRows.Count == 0) return;
-            int rowIndex = _storeGrid.SelectedRows[0].Index;
-            // RefreshStores rebuilds the grid from _stores in order, so a row index is a list
-            // index.
-            if (rowIndex >= 0 && rowIndex < _stores.Count) { _stores.RemoveAt(rowIndex); RefreshStores(); }
+            // Each row carries its store in Tag, so a grid sorted by a column header still
+            // removes the selected store.
+            StoreConfig selected = _storeGrid.SelectedRows[0].Tag as StoreConfig;
+            if (_stores.Remove(selected)) RefreshStores();
         }
 
         private void RefreshStores()
         {
             _storeGrid.Rows.Clear();
-            foreach (StoreConfig store in _stores) _storeGrid.Rows.Add(store.Name, store.ThemesFolder);
+            foreach (StoreConfig store in _stores) _storeGrid.Rows[_storeGrid.Rows.Add(store.Name, store.ThemesFolder)].Tag = store;
         }
 
         private void SaveConfiguration(object sender, EventArgs e)

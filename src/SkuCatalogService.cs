@@ -203,7 +203,7 @@ namespace VeltaTra
             foreach (var item in summary.Items)
             {
                 var review = new SkuReviewItem { OrderItem = item };
-                var mapping = catalog.Find(store.Name, item.Sku);
+                var mapping = catalog.Find(store == null ? string.Empty : store.Name, item.Sku);
                 if (mapping != null)
                 {
                     review.Mapping = mapping;
@@ -291,7 +291,7 @@ namespace VeltaTra
             // announcement, so the two can differ.
             return new StoreSkuMapping
             {
-                StoreName = store.Name,
+                StoreName = store == null ? string.Empty : store.Name,
                 Sku = item.Sku,
                 ProductType = DetectProductType(item.Sku),
                 UnitsPerOrder = item.UnitsPerOrder,

@@ -202,7 +202,7 @@ namespace VeltaTra
             if (!string.IsNullOrWhiteSpace(_current.SuggestedPdf) && !candidates.Contains(_current.SuggestedPdf, StringComparer.OrdinalIgnoreCase))
                 candidates.Insert(0, _current.SuggestedPdf);
             foreach (var candidate in candidates) _candidateCombo.Items.Add(new CandidateOption(candidate, _store.ThemesFolder));
-            if (_candidateCombo.Items.Count > 0) _candidateCombo.SelectedIndex = 0;
+            if (_candidateCombo.Items.Count > 0) _candidateCombo.SelectedIndex = Math.Max(0, candidates.FindIndex(candidate => string.Equals(candidate, _current.SuggestedPdf, StringComparison.OrdinalIgnoreCase)));
             _loadingCandidates = false;
             UpdateCurrentMismatchState();
             ShowPreview(_current.SuggestedPdf);
@@ -477,14 +477,14 @@ namespace VeltaTra
 
         private void RefreshAfterChange()
         {
-            // Rows are rebuilt, so the selection is restored by position. When nothing is
+            // Rows are rebuilt, so the current row is restored by position. When nothing is
             // selected, the first row is used.
             int index = _grid.SelectedRows.Count == 0 ? 0 : _grid.SelectedRows[0].Index;
             RefreshRows();
             RefreshSummary();
-            // Selecting the row raises SelectionChanged, which refreshes the detail panel for the
-            // rebuilt item.
-            if (index >= 0 && index < _grid.Rows.Count) _grid.Rows[index].Selected = true;
+            // Making the row current raises SelectionChanged, which refreshes the detail panel for
+            // the rebuilt item.
+            if (index >= 0 && index < _grid.Rows.Count) _grid.CurrentCell = _grid.Rows[index].Cells[1];
         }
 
         /// <summary>

@@ -98,6 +98,10 @@ namespace VeltaTra.Tests
             Assert.Contains("Quantidade de kits diferente para Milk Bob Esponja: etiqueta 2 / lista 3.", result.Entries[1].Details);
             Assert.Equal(1, result.ConfirmedCount);
             Assert.False(result.CanProceed);
+            // A compact row whose UP code ends in 2 before the order ID in the same cell.
+            SeparationList compact = SeparationListPdfService.ParseCompactRows("lista.pdf", new List<CompactSeparationRow> {
+                new CompactSeparationRow { Page = 1, Position = "1", Order = "UPABCDE2 260801ABCDEFGH", Sku = "MALETA-FROZEN-20UN", Announcement = "Caixinha Maleta Frozen", Quantity = 1 } });
+            Assert.Equal("UPABCDE2 260801ABCDEFGH", compact.Orders[0].UpsellerId + " " + compact.Orders[0].OrderId);
         }
 
         [Fact]
@@ -173,6 +177,73 @@ namespace VeltaTra.Tests
                 Assert.Equal(new[] { "3|7", "0|20" }, plan.Jobs.Select(j => j.StockCopies + "|" + j.Copies));
                 form.Close();
             }
+        }
+
+        [Fact]
+        public void CancelledImportKeepsTheOpenBatch()
+        {
+            new ConfigService().Save(new AppConfig { Stores = { new StoreConfig(Store, Path.Combine(_folder, "temas")), new StoreConfig("Loja Norte", Path.Combine(_folder, "norte")) } });
+            var open = new ProductionPlan { StoreName = "Loja Norte" };
+            open.Jobs.Add(new ProductionJob { PrinterName = "Impressora A", Sku = "Milk Bob", PdfPath = Path.Combine(_folder, "bob.pdf"), Copies = 5, PagesPerCopy = 1 });
+            new ProductionBatchService().Save(open);
+            var captions = new List<string>();
+            using (var form = new MainForm())
+            {
+                form.Show();
+                Application.DoEvents();
+                ComboBox stores = All(form).OfType<ComboBox>().Single();
+                Assert.Equal("Loja Norte", stores.SelectedItem);
+                // The labels name Loja Centro; the SKU review that follows is cancelled.
+                EventHandler answer = (_, __) => {
+                    foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible).ToList()) { captions.Add(dialog.Text); dialog.Close(); }
+                };
+                Application.Idle += answer;
+                try { typeof(MainForm).GetMethod("LoadLabelProduction", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, new object[] { WriteProduction(), null }); }
+                finally { Application.Idle -= answer; }
+                Assert.Equal(new[] { "Conferir PDFs e SKUs - LotePrint" }, captions);
+                Assert.Equal("Loja Norte", stores.SelectedItem);
+                form.Close();
+            }
+            Assert.Equal("Loja Norte", new ProductionBatchService().Load().StoreName);
+        }
+
+        [Fact]
+        public void SetupRemovesTheStoreSelectedInASortedGrid()
+        {
+            using (var form = new SetupForm(new AppConfig { Stores = { new StoreConfig("Loja A", _folder), new StoreConfig("Loja B", _folder) } }, new List<PrinterInfo>()))
+            {
+                form.Show();
+                Application.DoEvents();
+                All(form).OfType<TabControl>().Single().SelectedIndex = 1;
+                DataGridView grid = All(form).OfType<DataGridView>().Single(g => g.Columns.Contains("StoreName"));
+                grid.Sort(grid.Columns["StoreName"], System.ComponentModel.ListSortDirection.Descending);
+                grid.Rows[0].Selected = true;
+                All(form).OfType<Button>().Single(b => b.Text == "Remover selecionada").PerformClick();
+                Assert.Equal(new object[] { "Loja A" }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["StoreName"].Value));
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void SkuReviewButtonsActOnTheRowJustChanged()
+        {
+            var store = new StoreConfig(Store, Path.Combine(_folder, "temas"));
+            UpSellerSummary summary = LabelProductionJsonService.Read(WriteProduction()).Summary;
+            var catalog = new SkuCatalogService();
+            using (var form = new SkuLinkReviewForm(summary, store, catalog))
+            {
+                form.Show();
+                Application.DoEvents();
+                DataGridView grid = All(form).OfType<DataGridView>().Single();
+                grid.CurrentCell = grid.Rows[1].Cells[1];
+                All(form).OfType<Button>().Single(b => b.Text == "Personalizado").PerformClick();
+                All(form).OfType<Button>().Single(b => b.Text == "Ignorar").PerformClick();
+                form.Close();
+            }
+            Assert.Null(catalog.Find(Store, summary.Items[0].Sku));
+            Assert.True(catalog.Find(Store, summary.Items[1].Sku).IsIgnored);
+            // With no store configured the review list is still built.
+            Assert.Equal(2, SkuAutoMatcher.Build(summary, null, catalog).Count);
         }
 
         /// <summary>
