@@ -29,7 +29,7 @@ namespace VeltaTra
         private readonly ListBox _dailyStatsList;
         private readonly Button _distributeButton;
         private readonly Button _closeBatchButton;
-        private readonly Button _clearQueuesButton;
+        private readonly Button _maintenanceButton;
         private readonly System.Windows.Forms.Timer _printerRefreshTimer;
         private readonly System.Windows.Forms.Timer _organizerHandoffTimer;
         private UpSellerSummary _currentSummary;
@@ -63,7 +63,7 @@ namespace VeltaTra
             var brandLogo = new PictureBox { Location = new Point(24, 12), Size = new Size(245, 64), SizeMode = PictureBoxSizeMode.Zoom, Image = BrandAssets.LoadLogo(), BackColor = Color.Transparent };
             var subtitle = new Label { Text = "Central de produção das lojas e impressoras deste computador", AutoSize = true, ForeColor = Color.FromArgb(102, 112, 133), Location = new Point(290, 42) };
             var storePanel = CreateCard(new Point(24, 100), new Size(1055, 72)); var lblStore = new Label { Text = "Loja ativa", AutoSize = true, Font = new Font("Segoe UI", 11F, FontStyle.Bold), Location = new Point(16, 24) }; _storeCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(130, 20), Width = 410 }; _storeCombo.SelectedIndexChanged += StoreChanged;
-            var storePersonalizationButton = new Button { Text = "Configurações", Location = new Point(895, 18), Size = new Size(135, 34), Anchor = AnchorStyles.Top | AnchorStyles.Right }; storePersonalizationButton.Click += OpenSetup; storePanel.Controls.AddRange(new Control[] { lblStore, _storeCombo, storePersonalizationButton });
+            var btnSettings = new Button { Text = "Configurações", Location = new Point(895, 18), Size = new Size(135, 34), Anchor = AnchorStyles.Top | AnchorStyles.Right }; btnSettings.Click += OpenSetup; storePanel.Controls.AddRange(new Control[] { lblStore, _storeCombo, btnSettings });
             var printerPanel = CreateCard(new Point(24, 188), new Size(620, 455)); printerPanel.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
             var lblPrinters = new Label { Text = "Impressoras de produção", AutoSize = true, Font = new Font("Segoe UI", 12F, FontStyle.Bold), Location = new Point(16, 14) }; var printersHint = new Label { Text = "Detectadas automaticamente a partir do Windows.", AutoSize = true, ForeColor = Color.FromArgb(102, 112, 133), Location = new Point(18, 43) };
             _printerGrid = new DataGridView { Location = new Point(18, 72), Size = new Size(584, 318), Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false, BackgroundColor = Color.White, BorderStyle = BorderStyle.Fixed3D, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoGenerateColumns = false };
@@ -89,8 +89,8 @@ namespace VeltaTra
             var btnManualPrint = new Button { Text = "Imprimir PDF avulso", Location = new Point(18, 308), Size = new Size(375, 32), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right }; btnManualPrint.Click += OpenManualPrint;
             var btnReports = new Button { Text = "Relatórios de produção e desperdício", Location = new Point(18, 344), Size = new Size(375, 32), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right }; btnReports.Click += OpenReports;
             _closeBatchButton = CreateActionButton("Encerrar lote e preparar próxima loja", 380); _closeBatchButton.Height = 32; _closeBatchButton.Click += CloseCurrentBatch;
-            _clearQueuesButton = CreateActionButton("Manutenção do Spooler e das filas", 416); _clearQueuesButton.Height = 32; _clearQueuesButton.Click += OpenPrintMaintenance;
-            productionPanel.Controls.AddRange(new Control[] { lblStats, statsHint, _dailyStatsList, btnOrganizeLabels, btnImportLabels, btnVerifySeparation, _distributeButton, btnManualPrint, btnReports, _closeBatchButton, _clearQueuesButton });
+            _maintenanceButton = CreateActionButton("Manutenção do Spooler e das filas", 416); _maintenanceButton.Height = 32; _maintenanceButton.Click += OpenPrintMaintenance;
+            productionPanel.Controls.AddRange(new Control[] { lblStats, statsHint, _dailyStatsList, btnOrganizeLabels, btnImportLabels, btnVerifySeparation, _distributeButton, btnManualPrint, btnReports, _closeBatchButton, _maintenanceButton });
             _statusLabel = new Label { Text = "Carregando configuração...", AutoSize = true, ForeColor = Color.FromArgb(102, 112, 133), Location = new Point(28, 658), Anchor = AnchorStyles.Bottom | AnchorStyles.Left }; Controls.AddRange(new Control[] { brandLogo, subtitle, storePanel, printerPanel, productionPanel, _statusLabel });
             // Checks every 30 seconds. A tick is skipped while the form is hidden or disabled,
             // which includes while a modal dialog is open.
@@ -647,7 +647,7 @@ namespace VeltaTra
 
                 // Two installed printers whose names differ only in case make ToDictionary throw.
                 // The catch below then reports it in the status text.
-                var dict = _printers.ToDictionary(printer => printer.Name, StringComparer.OrdinalIgnoreCase);
+                var installedByName = _printers.ToDictionary(printer => printer.Name, StringComparer.OrdinalIgnoreCase);
                 _printerGrid.Rows.Clear();
                 int ready = 0;
 
@@ -656,7 +656,7 @@ namespace VeltaTra
                 foreach (string selectedName in _config.SelectedPrinters)
                 {
                     PrinterInfo printer;
-                    if (dict.TryGetValue(selectedName, out printer))
+                    if (installedByName.TryGetValue(selectedName, out printer))
                     {
                         int rowIndex = _printerGrid.Rows.Add(printer.Name + (printer.IsDefault ? " (padrão)" : ""), printer.Status, printer.Jobs, printer.Port);
                         _printerGrid.Rows[rowIndex].Tag = printer;
