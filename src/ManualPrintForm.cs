@@ -76,8 +76,8 @@ namespace VeltaTra
             header.Controls.AddRange(new Control[] { title, subtitle, actions });
 
             _toolbar = new Panel { Dock = DockStyle.Top, Height = 104, BackColor = System.Drawing.Color.White, Padding = new Padding(14), AutoScroll = true, AutoScrollMinSize = new System.Drawing.Size(720, 96) };
-            var addArquivosBtn = new Button { Text = "Adicionar PDFs da loja...", Location = new System.Drawing.Point(14, 14), Size = new System.Drawing.Size(180, 34) };
-            addArquivosBtn.Click += SearchStorePdfs;
+            var storePdfsButton = new Button { Text = "Adicionar PDFs da loja...", Location = new System.Drawing.Point(14, 14), Size = new System.Drawing.Size(180, 34) };
+            storePdfsButton.Click += SearchStorePdfs;
             var addButton = new Button { Text = "Adicionar PDF externo...", Location = new System.Drawing.Point(204, 14), Size = new System.Drawing.Size(175, 34) };
             addButton.Click += AddPdfs;
             var copiesButton = new Button { Text = "Alterar quantidade...", Location = new System.Drawing.Point(389, 14), Size = new System.Drawing.Size(150, 34) };
@@ -90,7 +90,7 @@ namespace VeltaTra
             preferencesButton.Click += OpenSelectedPrinterPreferences;
             var splitButton = new Button { Text = "Dividir PDF entre impressoras...", Location = new System.Drawing.Point(459, 56), Size = new System.Drawing.Size(245, 34) };
             splitButton.Click += SplitSelectedAcrossPrinters;
-            _toolbar.Controls.AddRange(new Control[] { addArquivosBtn, addButton, copiesButton, removeButton, autoButton, preferencesButton, splitButton });
+            _toolbar.Controls.AddRange(new Control[] { storePdfsButton, addButton, copiesButton, removeButton, autoButton, preferencesButton, splitButton });
 
             _grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false, AutoGenerateColumns = false, BackgroundColor = System.Drawing.Color.White, BorderStyle = BorderStyle.None, MultiSelect = true, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect };
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Pdf", HeaderText = "Arquivo PDF", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, MinimumWidth = 260, ReadOnly = true });
