@@ -76,14 +76,14 @@ namespace VeltaTra
             split.Panel2.Controls.Add(side);
             var footer = new Panel { Dock = DockStyle.Bottom, Height = 64, BackColor = Color.White, Padding = new Padding(12) };
             var cancel = new Button { Text = "Cancelar", DialogResult = DialogResult.Cancel, Dock = DockStyle.Right, Width = 110 };
-            // Because DialogResult is OK, the form closes after Confirm runs, and CloseForm then
+            // Because DialogResult is OK, the form closes after Confirm runs, and HandleClosed then
             // keeps the edits.
             var confirm = new Button { Text = "Confirmar estoque e distribuir", DialogResult = DialogResult.OK, Dock = DockStyle.Right, Width = 230, BackColor = Color.FromArgb(36, 148, 82), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
             confirm.Click += Confirm;
             footer.Controls.Add(cancel); footer.Controls.Add(confirm);
             Controls.Add(split); Controls.Add(footer); Controls.Add(header);
             AcceptButton = confirm; CancelButton = cancel;
-            FormClosed += CloseForm;
+            FormClosed += HandleClosed;
             RefreshRows();
             UiStyle.Apply(this);
             UiStyle.KeepSplitterResponsive(split, 0.66);
@@ -165,13 +165,13 @@ namespace VeltaTra
             _batchService.Save(_plan);
         }
 
-        private void CloseForm(object sender, FormClosedEventArgs e)
+        private void HandleClosed(object sender, FormClosedEventArgs e)
         {
             // Cancel, Esc and the window's close box all end without OK, so every job and the
             // reviewed flag return to their snapshots.
             if (DialogResult != DialogResult.OK)
             {
-                foreach (KeyValuePair<ProductionJob, StockSnapshot> value in _originalValues) value.Value.Restore(value.Key);
+                foreach (KeyValuePair<ProductionJob, StockSnapshot> entry in _originalValues) entry.Value.Restore(entry.Key);
                 _plan.StockReviewed = _originalReviewed;
             }
             // Each distinct image is disposed once. The cache is emptied so no disposed image can
