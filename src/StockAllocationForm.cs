@@ -120,8 +120,8 @@ namespace VeltaTra
             if (job == null) { _previewMessage.Text = "Selecione um item."; return; }
             // The range is set before Value so the stored stock fits 0..requested. A request of 5
             // with StockCopies 8 shows 5.
-            _quantity.Maximum = Convert.ToDecimal(Math.Max(0, job.EffectiveRequestedCopies));
-            _quantity.Value = Math.Min(_quantity.Maximum, Math.Max(_quantity.Minimum, Convert.ToDecimal(job.StockCopies)));
+            _quantity.Maximum = Math.Max(0, job.EffectiveRequestedCopies);
+            _quantity.Value = Math.Min(_quantity.Maximum, Math.Max(_quantity.Minimum, job.StockCopies));
             _previewMessage.Text = Path.GetFileName(job.PdfPath);
             if (!File.Exists(job.PdfPath)) { _previewMessage.Text = "PDF não encontrado:\n" + Path.GetFileName(job.PdfPath); return; }
             try
