@@ -57,7 +57,7 @@ namespace VeltaTra
             var top = new Panel { Dock = DockStyle.Top, Height = 112, BackColor = Color.FromArgb(23, 105, 170) };
             var header = new Label { Text = "Conferência dos arquivos encontrados", ForeColor = Color.White, Font = new Font("Segoe UI", 17f, FontStyle.Bold), AutoSize = true, Location = new Point(20, 14) };
             _summaryLabel = new Label { ForeColor = Color.White, AutoSize = true, Location = new Point(23, 54), Font = new Font("Segoe UI", 10f, FontStyle.Bold) };
-            var formula = new Label { Text = "Marque os itens que deseja confirmar juntos. Os vínculos confirmados ficam salvos para as próximas listas.", ForeColor = Color.FromArgb(224, 239, 252), AutoSize = true, Location = new Point(23, 80) };
+            var hint = new Label { Text = "Marque os itens que deseja confirmar juntos. Os vínculos confirmados ficam salvos para as próximas listas.", ForeColor = Color.FromArgb(224, 239, 252), AutoSize = true, Location = new Point(23, 80) };
 
             var storeLabel = new Label { Text = "Loja dos PDFs:", ForeColor = Color.White, AutoSize = true, Location = new Point(930, 21), Anchor = AnchorStyles.Top | AnchorStyles.Right };
             _storeCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(930, 43), Size = new Size(300, 27), Anchor = AnchorStyles.Top | AnchorStyles.Right };
@@ -70,7 +70,7 @@ namespace VeltaTra
             // asks to switch stores.
             _storeCombo.SelectedIndexChanged += StoreChanged;
 
-            top.Controls.AddRange(new Control[] { header, _summaryLabel, formula, storeLabel, _storeCombo });
+            top.Controls.AddRange(new Control[] { header, _summaryLabel, hint, storeLabel, _storeCombo });
 
             var split = new SplitContainer { Dock = DockStyle.Fill, Size = new Size(1260, 650) };
             _grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false, AutoGenerateColumns = false, BackgroundColor = Color.White, BorderStyle = BorderStyle.None, MultiSelect = false, RowHeadersVisible = false, ReadOnly = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect };
