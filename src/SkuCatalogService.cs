@@ -237,14 +237,14 @@ namespace VeltaTra
                         var unique = FindUniqueSafeMatch(item, review.Candidates);
                         if (!string.IsNullOrWhiteSpace(unique))
                         {
-                            var mapping2 = NewMapping(store, item, false, false, unique);
+                            var autoMapping = NewMapping(store, item, false, false, unique);
                             // An auto-linked mapping gets at least one unit per order. Mappings
                             // made by NewMapping elsewhere copy the value unchanged.
-                            mapping2.UnitsPerOrder = Math.Max(1, item.UnitsPerOrder);
+                            autoMapping.UnitsPerOrder = Math.Max(1, item.UnitsPerOrder);
                             // Building the review writes to the catalogue. Each unique safe match
                             // is saved immediately and is found by Find on the next run.
-                            catalog.Save(mapping2);
-                            review.Mapping = mapping2;
+                            catalog.Save(autoMapping);
+                            review.Mapping = autoMapping;
                             review.SuggestedPdf = unique;
                             review.PdfNameMismatch = false;
                             review.Status = "Configurado";
