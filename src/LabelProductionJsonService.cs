@@ -175,7 +175,7 @@ namespace VeltaTra
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 // This matches the 64 MB cap used for embedded data. Any read or parse failure is
                 // rethrown as InvalidDataException with the cause kept.
-                serializer.MaxJsonLength = 64 * 1024 * 1024;
+                serializer.MaxJsonLength = MaximumEmbeddedJsonBytes;
                 serializer.RecursionLimit = 256;
                 data = serializer.Deserialize<LabelProductionFile>(json);
             }
