@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
-using System.Drawing.Imaging;
 
 namespace VeltaTra
 {
