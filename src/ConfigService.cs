@@ -138,9 +138,8 @@ namespace VeltaTra
         {
             config.Normalize();
 
-            var folder = Path.GetDirectoryName(ConfigPath);
             // Does nothing if the folder already exists.
-            Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
 
             var tempPath = ConfigPath + ".tmp";
             var serializer = new XmlSerializer(typeof(AppConfig));

@@ -141,8 +141,7 @@ namespace VeltaTra
 
         private void SaveCatalog(SkuCatalog catalog)
         {
-            var folder = Path.GetDirectoryName(CatalogPath);
-            Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(Path.GetDirectoryName(CatalogPath));
             var temp = CatalogPath + ".tmp";
             var serializer = new XmlSerializer(typeof(SkuCatalog));
             using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
