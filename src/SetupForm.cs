@@ -140,8 +140,7 @@ namespace VeltaTra
             }
             if (selectedPrinters.Count == 0)
             {
-                DialogResult choice = MessageBox.Show(this, "Nenhuma impressora foi selecionada. Deseja salvar mesmo assim?", "Nenhuma impressora", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                if (choice != DialogResult.Yes) return;
+                if (MessageBox.Show(this, "Nenhuma impressora foi selecionada. Deseja salvar mesmo assim?", "Nenhuma impressora", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             }
             // The config takes the _stores list itself, not a copy.
             ResultConfig = new AppConfig { SelectedPrinters = selectedPrinters, Stores = _stores };
