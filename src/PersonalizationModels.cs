@@ -118,7 +118,7 @@ namespace VeltaTra {
 
         internal static List<string> Check(PersonalizationTemplate model,string name,string age,string unit)
         {
-            List<string> protectedAlterations=new List<string>();
+            List<string> problems=new List<string>();
             foreach(PersonalizationField field in model.Fields.Where(f=>f.Visible&&(f.Kind=="Nome"||f.Kind=="Idade"||f.Kind=="Unidade"||f.Kind=="Texto")))
             {
                 // A failing field is reported with its message and the remaining fields are still
@@ -126,7 +126,7 @@ namespace VeltaTra {
                 try {
                     RectangleF bounds=Bounds(field,name,age,unit);
                     // Flags bounds, including outline and shadow, that leave the 595 by 842 page.
-                    if(bounds.Left<0||bounds.Top<0||bounds.Right>595||bounds.Bottom>842)protectedAlterations.Add(field.Title+": ultrapassa a página (incluindo efeitos).");
+                    if(bounds.Left<0||bounds.Top<0||bounds.Right>595||bounds.Bottom>842)problems.Add(field.Title+": ultrapassa a página (incluindo efeitos).");
                     // A lone copy with a 10000 box and no rotation is measured, so the real field
                     // is never changed.
                     PersonalizationField probe=Clone(new PersonalizationTemplate{Fields=new List<PersonalizationField>{field}}).Fields[0]; probe.Width=probe.Height=10000; probe.Rotation=0;
@@ -135,10 +135,10 @@ namespace VeltaTra {
                     // 59.5%, below the 65% default. Max(1, ...) keeps the space positive, so an
                     // empty path divides to infinity and yields 1 with no warning. The 0.01
                     // absorbs rounding at the limit.
-                    using(GraphicsPath raw=PersonalizationService.TextPath(probe,name,age,unit,842d)) { var fullBounds=raw.GetBounds(); float effects=Math.Max(0,field.OutlineWidth)*2f; double automatic=Math.Min(1,Math.Min(Math.Max(1,field.Width-effects)/fullBounds.Width,Math.Max(1,field.Height-effects)/fullBounds.Height)); if(automatic*100+0.01<field.MinimumScalePercent)protectedAlterations.Add(field.Title+": texto ficou pequeno demais. Amplie a área ou ajuste a fonte."); }
-                } catch(Exception x) { protectedAlterations.Add(field.Title+": "+x.Message); }
+                    using(GraphicsPath raw=PersonalizationService.TextPath(probe,name,age,unit,842d)) { var fullBounds=raw.GetBounds(); float effects=Math.Max(0,field.OutlineWidth)*2f; double automatic=Math.Min(1,Math.Min(Math.Max(1,field.Width-effects)/fullBounds.Width,Math.Max(1,field.Height-effects)/fullBounds.Height)); if(automatic*100+0.01<field.MinimumScalePercent)problems.Add(field.Title+": texto ficou pequeno demais. Amplie a área ou ajuste a fonte."); }
+                } catch(Exception x) { problems.Add(field.Title+": "+x.Message); }
             }
-            return protectedAlterations;
+            return problems;
         }
     }
 }
