@@ -85,7 +85,7 @@ namespace VeltaTra {
         /// <summary>
         /// Moves each visible linked unit so it sits AgeUnitGap outside the matching number's edge
         /// and is centred on the other axis. Example, side right: number Right 100, gap 4, unit
-        /// Left 90 gives newX 14, so the unit's Left lands on 104.
+        /// Left 90 gives shiftX 14, so the unit's Left lands on 104.
         /// </summary>
         internal static void Apply(PersonalizationTemplate model, string name, string age, string unit)
         {
@@ -96,14 +96,14 @@ namespace VeltaTra {
                 PersonalizationField number=model.Fields.SingleOrDefault(f=>f.Visible&&f.Kind=="Idade"&&f.AgeUnitLink==label.AgeUnitLink);
                 if(number==null) continue;
                 RectangleF numberBounds=Bounds(number,name,age,unit), labelBounds=Bounds(label,name,age,unit);
-                // newX and newY are deltas added to the field position, not coordinates. Any side
-                // other than left, right or above is treated as below.
-                float gap=Math.Max(0,label.AgeUnitGap), newX=0, newY=0;
-                if(label.AgeUnitSide=="left"){ newX=numberBounds.Left-gap-labelBounds.Right; newY=(numberBounds.Top+numberBounds.Height/2f)-(labelBounds.Top+labelBounds.Height/2f); }
-                else if(label.AgeUnitSide=="right"){ newX=numberBounds.Right+gap-labelBounds.Left; newY=(numberBounds.Top+numberBounds.Height/2f)-(labelBounds.Top+labelBounds.Height/2f); }
-                else if(label.AgeUnitSide=="above"){ newY=numberBounds.Top-gap-labelBounds.Bottom; newX=(numberBounds.Left+numberBounds.Width/2f)-(labelBounds.Left+labelBounds.Width/2f); }
-                else { newY=numberBounds.Bottom+gap-labelBounds.Top; newX=(numberBounds.Left+numberBounds.Width/2f)-(labelBounds.Left+labelBounds.Width/2f); }
-                label.X += newX; label.Y += newY;
+                // shiftX and shiftY are deltas added to the field position, not coordinates. Any
+                // side other than left, right or above is treated as below.
+                float gap=Math.Max(0,label.AgeUnitGap), shiftX=0, shiftY=0;
+                if(label.AgeUnitSide=="left"){ shiftX=numberBounds.Left-gap-labelBounds.Right; shiftY=(numberBounds.Top+numberBounds.Height/2f)-(labelBounds.Top+labelBounds.Height/2f); }
+                else if(label.AgeUnitSide=="right"){ shiftX=numberBounds.Right+gap-labelBounds.Left; shiftY=(numberBounds.Top+numberBounds.Height/2f)-(labelBounds.Top+labelBounds.Height/2f); }
+                else if(label.AgeUnitSide=="above"){ shiftY=numberBounds.Top-gap-labelBounds.Bottom; shiftX=(numberBounds.Left+numberBounds.Width/2f)-(labelBounds.Left+labelBounds.Width/2f); }
+                else { shiftY=numberBounds.Bottom+gap-labelBounds.Top; shiftX=(numberBounds.Left+numberBounds.Width/2f)-(labelBounds.Left+labelBounds.Width/2f); }
+                label.X += shiftX; label.Y += shiftY;
             }
         }
 
