@@ -221,13 +221,13 @@ namespace VeltaTra
             using (var bitmap = new Bitmap(original.Width, original.Height, PixelFormat.Format32bppArgb))
             {
                 using (var g = Graphics.FromImage(bitmap))
-                using (var image = new ImageAttributes())
+                using (var attributes = new ImageAttributes())
                 {
                     var matrix = new ColorMatrix();
                     // Bakes the opacity into the pixel alpha before embedding.
                     matrix.Matrix33 = Math.Max(0, Math.Min(100, field.Opacity)) / 100f;
-                    image.SetColorMatrix(matrix);
-                    g.DrawImage(original, new Rectangle(0, 0, bitmap.Width, bitmap.Height), 0, 0, original.Width, original.Height, GraphicsUnit.Pixel, image);
+                    attributes.SetColorMatrix(matrix);
+                    g.DrawImage(original, new Rectangle(0, 0, bitmap.Width, bitmap.Height), 0, 0, original.Width, original.Height, GraphicsUnit.Pixel, attributes);
                 }
                 var data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 IntPtr native = IntPtr.Zero;
