@@ -44,11 +44,11 @@ namespace VeltaTra
             }
             var raw = path.GetBounds();
             if (raw.Width <= 0 || raw.Height <= 0) { path.Dispose(); throw new InvalidDataException("O texto não pôde ser desenhado."); }
-            float padX = Math.Max(0, field.OutlineWidth) * 2f;
+            float padding = Math.Max(0, field.OutlineWidth) * 2f;
             // Shrinks the text to fit the box less twice the outline width, and never enlarges it.
             // For text 200x40 in a 150x60 box with outline 2: min(146/200, 56/40) = 0.73. The
             // floor of 1 keeps the scale positive for tiny boxes.
-            float scale = Math.Min(1f, Math.Min(Math.Max(1f, field.Width - padX) / raw.Width, Math.Max(1f, field.Height - padX) / raw.Height));
+            float scale = Math.Min(1f, Math.Min(Math.Max(1f, field.Width - padding) / raw.Width, Math.Max(1f, field.Height - padding) / raw.Height));
             // Order matters: centre on the origin, scale, rotate about that centre, then move. X,Y
             // is therefore the centre of the finished text.
             using (var transform = new Matrix()) { transform.Translate(-raw.X - raw.Width / 2f, -raw.Y - raw.Height / 2f); path.Transform(transform); }
