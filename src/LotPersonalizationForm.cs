@@ -25,21 +25,21 @@ namespace VeltaTra
         private readonly Label _status = new Label();
         private readonly CheckBox _onlyPersonalized = new CheckBox { Text = "Mostrar só personalizados e possíveis", AutoSize = true, Checked = true, Padding = new Padding(4, 6, 0, 0) };
 
-        internal LotPersonalizationForm(LabelProductionImport import, string store, SkuCatalogService catalog, bool verified, Action<List<LotPersonalizationRow>> initialize = null, bool twentyPrint = false)
+        internal LotPersonalizationForm(LabelProductionImport import, string store, SkuCatalogService catalog, bool verified, Action<List<LotPersonalizationRow>> initialize = null, bool twentyDemo = false)
         {
             _import = import; _store = store; _separationVerified = verified;
             List<PersonalizationSkuRule> skuRules = _rules.Read();
             _rows = LotPersonalization.Build(import, store, sku => catalog.Find(store, sku), skuRules);
             _path = LotPersonalization.StatePath(import, store);
-            Text = twentyPrint ? "LotePrint • 20 pedidos FICTÍCIOS • simulação sem impressão" : "LotePrint • Personalização do lote (teste sem impressão)"; Size = new Size(1240, 760); MinimumSize = new Size(850, 560); StartPosition = FormStartPosition.CenterScreen;
+            Text = twentyDemo ? "LotePrint • 20 pedidos FICTÍCIOS • simulação sem impressão" : "LotePrint • Personalização do lote (teste sem impressão)"; Size = new Size(1240, 760); MinimumSize = new Size(850, 560); StartPosition = FormStartPosition.CenterScreen;
             var root = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, ColumnCount = 1, Padding = new Padding(16) };
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 72)); root.RowStyles.Add(new RowStyle(SizeType.Absolute, 48)); root.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); root.RowStyles.Add(new RowStyle(SizeType.Absolute, 66)); Controls.Add(root);
-            root.Controls.Add(new Label { Dock = DockStyle.Fill, Text = twentyPrint ? "20 PEDIDOS FICTÍCIOS • TESTE COMPLETO SEM IMPRIMIR\n10 Astronauta + 10 Bob Esponja. Nome/idade vêm de observações SIMULADAS, não da Shopee.\n10, 20 ou 30 caixinhas por pedido; 390 caixinhas ao todo. Uma folha A4 por caixinha." : "PERSONALIZAÇÃO DO LOTE\nMesmos pedidos do Organizador. Nenhuma consulta à Shopee nesta etapa.\nPrévia e exportação de arte A4; sem impressão. Kits e peças vêm das etiquetas, não são inferidos.", Font = new Font("Segoe UI", 10F) }, 0, 0);
+            root.Controls.Add(new Label { Dock = DockStyle.Fill, Text = twentyDemo ? "20 PEDIDOS FICTÍCIOS • TESTE COMPLETO SEM IMPRIMIR\n10 Astronauta + 10 Bob Esponja. Nome/idade vêm de observações SIMULADAS, não da Shopee.\n10, 20 ou 30 caixinhas por pedido; 390 caixinhas ao todo. Uma folha A4 por caixinha." : "PERSONALIZAÇÃO DO LOTE\nMesmos pedidos do Organizador. Nenhuma consulta à Shopee nesta etapa.\nPrévia e exportação de arte A4; sem impressão. Kits e peças vêm das etiquetas, não são inferidos.", Font = new Font("Segoe UI", 10F) }, 0, 0);
             var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
             Add(actions, "Editar item", EditSelected); Add(actions, "Abrir no Studio", OpenStudio); Add(actions, "Exportar arte conferida", Export); Add(actions, "Salvar conferência", Save);
             // In the twenty-order mode the standard buttons are discarded and replaced, so the
             // Export action is not offered there.
-            if (twentyPrint) { actions.Controls.Clear(); Add(actions, "Editar item", EditSelected); Add(actions, "Visualizar e ajustar arte", OpenStudio); Add(actions, "Gerar os 20 PDFs", () => { string folder = DemoTwenty.Generate(_rows); _status.Text = "20 artes geradas para " + _rows.Sum(r => r.Units) + " caixinhas. As quantidades estão no relatório e no plano final: " + folder; }); Add(actions, "Plano final (sem imprimir)", () => DemoTwenty.PrintDialog(this, _rows)); Add(actions, "Salvar conferência", Save); }
+            if (twentyDemo) { actions.Controls.Clear(); Add(actions, "Editar item", EditSelected); Add(actions, "Visualizar e ajustar arte", OpenStudio); Add(actions, "Gerar os 20 PDFs", () => { string folder = DemoTwenty.Generate(_rows); _status.Text = "20 artes geradas para " + _rows.Sum(r => r.Units) + " caixinhas. As quantidades estão no relatório e no plano final: " + folder; }); Add(actions, "Plano final (sem imprimir)", () => DemoTwenty.PrintDialog(this, _rows)); Add(actions, "Salvar conferência", Save); }
             actions.Controls.Add(_onlyPersonalized); _onlyPersonalized.CheckedChanged += delegate { RefreshRows(); }; root.Controls.Add(actions, 0, 1);
             _grid.Dock = DockStyle.Fill; _grid.AutoGenerateColumns = false; _grid.ReadOnly = true; _grid.AllowUserToAddRows = false; _grid.MultiSelect = false; _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect; _grid.RowHeadersVisible = false; _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells;
             string[] fields = { "Order", "Up", "Item", "OriginalPage", "OrganizedPage", "Sku", "Model", "Theme", "Kits", "UnitsPerKit", "Units", "Route", "ClassificationSource", "Name", "Age", "AgeUnit", "Status" };
@@ -63,7 +63,7 @@ namespace VeltaTra
             PersonalizationClassifier.ApplyRules(_rows, store, skuRules);
             // Columns are swapped after the rows are built; RefreshRows below binds them to the
             // new columns.
-            if (twentyPrint) { _grid.Columns.Clear(); string[] f = { "Order", "Theme", "Units", "Name", "Age", "AgeUnit", "PersonalizationSource", "Observation", "Status" }; string[] h = { "Pedido fictício", "PDF/tema", "Caixinhas", "Nome", "Idade", "Unidade", "Origem", "Observação fictícia", "Situação" }; for (int i = 0; i < f.Length; i++) _grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = f[i], HeaderText = h[i] }); }
+            if (twentyDemo) { _grid.Columns.Clear(); string[] f = { "Order", "Theme", "Units", "Name", "Age", "AgeUnit", "PersonalizationSource", "Observation", "Status" }; string[] h = { "Pedido fictício", "PDF/tema", "Caixinhas", "Nome", "Idade", "Unidade", "Origem", "Observação fictícia", "Situação" }; for (int i = 0; i < f.Length; i++) _grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = f[i], HeaderText = h[i] }); }
             RefreshRows();
             // Only the row-0 label is retitled; the buttons and columns keep whatever the modes
             // above chose.
