@@ -91,9 +91,8 @@ namespace VeltaTra
                 "SELECT Name FROM Win32_PrintJob"))
             using (ManagementObjectCollection jobs = searcher.Get())
             {
-                foreach (ManagementBaseObject item in jobs)
+                foreach (ManagementObject job in jobs)
                 {
-                    var queuedTask = (ManagementObject)item;
                     total++;
                 }
             }
