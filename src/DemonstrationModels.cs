@@ -53,18 +53,18 @@ namespace VeltaTra
             if (!IsMaleta(model, type)) return;
             if (string.IsNullOrWhiteSpace(model.CutGuidePath))
             {
-                var profile = ProfilePath(store);
-                if (File.Exists(profile))
+                var profilePath = ProfilePath(store);
+                if (File.Exists(profilePath))
                 {
-                    using (var stream = File.OpenRead(profile))
+                    using (var stream = File.OpenRead(profilePath))
                     {
-                        var scaled = (CutGuideProfile)new System.Xml.Serialization.XmlSerializer(typeof(CutGuideProfile)).Deserialize(stream);
-                        model.CutGuidePath = scaled.Path;
-                        model.CutGuideX = scaled.X;
-                        model.CutGuideY = scaled.Y;
-                        model.CutGuideScale = scaled.Scale;
-                        model.CutGuideRotation = scaled.Rotation;
-                        model.CutGuideOpacity = scaled.Opacity;
+                        var saved = (CutGuideProfile)new System.Xml.Serialization.XmlSerializer(typeof(CutGuideProfile)).Deserialize(stream);
+                        model.CutGuidePath = saved.Path;
+                        model.CutGuideX = saved.X;
+                        model.CutGuideY = saved.Y;
+                        model.CutGuideScale = saved.Scale;
+                        model.CutGuideRotation = saved.Rotation;
+                        model.CutGuideOpacity = saved.Opacity;
                     }
                 }
                 else
