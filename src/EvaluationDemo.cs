@@ -72,8 +72,8 @@ namespace VeltaTra {
           if (PersonalizationLayout.Check(t, r.Name, r.Age, r.AgeUnit).Count != 0) throw new InvalidDataException("Arte demonstrativa inválida.");
           r.Reviewed = true; r.ReviewedTemplateHash = LotPersonalization.TemplateHash(r.Template, t);
         }
-        var fp = DemoTwenty.Generate(rows);
-        var plan = DemoTwenty.CreatePlan(rows, fp, new[] { "SIMULAÇÃO - A4 1", "SIMULAÇÃO - A4 2" });
+        var run = DemoTwenty.Generate(rows);
+        var plan = DemoTwenty.CreatePlan(rows, run, new[] { "SIMULAÇÃO - A4 1", "SIMULAÇÃO - A4 2" });
         // The fixed demo data must give exactly 390 sheets. Any other total aborts before a screen
         // is captured.
         if (plan.TotalSheets != 390) throw new InvalidDataException("Quantidade demonstrativa inválida.");
