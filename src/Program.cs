@@ -270,12 +270,12 @@ namespace VeltaTra
             }
         }
 
-        private static LabelProductionFile NewSelfTestProduction(string hash, string up, string orderId, string tracking)
+        private static LabelProductionFile NewSelfTestProduction(string hash, string upsellerId, string orderId, string tracking)
         {
             // The source file name is derived from the hash so that each test production stays
             // distinct.
             var labelProduction = new LabelProductionFile { sourceFileHash = hash, sourceFile = hash + ".pdf" };
-            labelProduction.orders.Add(new LabelOrder { upsellerId = up, orderId = orderId, marketplaceOrderId = orderId, trackingCode = tracking });
+            labelProduction.orders.Add(new LabelOrder { upsellerId = upsellerId, orderId = orderId, marketplaceOrderId = orderId, trackingCode = tracking });
             return labelProduction;
         }
     }
