@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FluentWindow = System.Windows.Window;
+using System.Windows;
 
 namespace VeltaTra
 {
-    internal sealed partial class ModernEditorWindow : FluentWindow
+    internal sealed partial class ModernEditorWindow : Window
     {
         private void Status(string text)
         {
