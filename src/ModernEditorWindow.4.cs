@@ -10,8 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using WmsDrawingColor = System.Windows.Media.Color;
-using WmsDrawingFontFamily = System.Windows.Media.FontFamily;
 using WpfUiElement = System.Windows.UIElement;
 
 namespace VeltaTra
