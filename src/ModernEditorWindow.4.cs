@@ -129,8 +129,7 @@ namespace VeltaTra
                 // step. It is skipped while loading or busy.
                 slider.PreviewMouseLeftButtonDown += delegate { if (!_loading && !_busy) { Remember(); _effectGesture = true; } };
                 slider.PreviewMouseLeftButtonUp += delegate { _effectGesture = false; ShowProperties(); };
-                string effectKey = effectName;
-                slider.ValueChanged += delegate { UpdateLiveEffects(effectKey); };
+                slider.ValueChanged += delegate { UpdateLiveEffects(effectName); };
             }
             Bind("OpenModel", OpenModel); Bind("SaveModel", SaveModel); Bind("ChooseBase", ChooseBase); Get<Button>("Export").Click += async delegate { await ExportPdfAsync(); };
             // Printing is never offered from this window; QaOrderInputsMatch checks that Print

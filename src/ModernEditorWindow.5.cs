@@ -177,12 +177,11 @@ namespace VeltaTra
                             // share the same frozen geometry.
                             _page.Children.Add(shadow);
                         }
-                        System.Windows.Shapes.Path text = new System.Windows.Shapes.Path
+                        element = new System.Windows.Shapes.Path
                         {
                             Data = geometry, Fill = ColorBrush(f.FillColor), Stroke = ColorBrush(f.OutlineColor),
                             StrokeThickness = f.OutlineWidth, StrokeLineJoin = System.Windows.Media.PenLineJoin.Round, Opacity = f.Opacity / 100f
                         };
-                        element = text;
                     }
                     element.Tag = f; element.Cursor = f.Locked ? System.Windows.Input.Cursors.Arrow : System.Windows.Input.Cursors.SizeAll;
                     element.MouseLeftButtonDown += BeginDrag;
