@@ -138,8 +138,8 @@ namespace VeltaTra
             Border right = grid.Children.OfType<Border>().First(b => Grid.GetColumn(b) == 2);
             grid.Children.Remove(right);
             Get<ColumnDefinition>("InspectorColumn").Width = new GridLength(0);
-            StackPanel actions = Get<StackPanel>("Properties");
-            ScrollViewer oldViewer = (ScrollViewer)actions.Parent;
+            StackPanel properties = Get<StackPanel>("Properties");
+            ScrollViewer oldViewer = (ScrollViewer)properties.Parent;
             oldViewer.Content = null;
             foreach (string name in new[] { "LayerTitle", "LayerText", "Font", "FontSize", "OutlineWidth",
                 "PosX", "PosY", "LayerWidth", "LayerHeight", "Rotation", "Bold", "Italic", "FillColor",
@@ -151,7 +151,7 @@ namespace VeltaTra
                 FrameworkElement element = Get<FrameworkElement>(name);
                 (element.Parent as Panel)?.Children.Remove(element);
             }
-            actions.Children.Clear();
+            properties.Children.Clear();
             StackPanel quickRoot = (StackPanel)Get<WrapPanel>("QuickTools").Parent;
             WrapPanel primary = Get<WrapPanel>("QuickTools");
             Button bold = ToolbarButton("N", "Negrito nos textos selecionados", () =>
@@ -212,11 +212,11 @@ namespace VeltaTra
             }
             foreach (string name in new[] { "Bold", "Italic", "FillColor", "StrokeColor", "ApplyProperties" })
                 basic.Children.Add(Get<UIElement>(name));
-            actions.Children.Add(basic);
+            properties.Children.Add(basic);
 
             TabControl tabs = new TabControl { Margin = new Thickness(0, 4, 0, 4) };
             tabs.Items.Add(new TabItem { Header = "Aparência da seleção", Content = appearance });
-            tabs.Items.Add(new TabItem { Header = "Medidas e texto · um item", Content = actions });
+            tabs.Items.Add(new TabItem { Header = "Medidas e texto · um item", Content = properties });
             quickRoot.Children.Add(new Expander { Header = "Mais ajustes · opacidade, contorno, posição e medidas",
                 Content = new ScrollViewer { Content = tabs, MaxHeight = 180, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
                 Margin = new Thickness(5, 2, 5, 3) });

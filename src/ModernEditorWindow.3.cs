@@ -20,13 +20,13 @@ namespace VeltaTra
                 // this font.
                 using (var path = PersonalizationService.TextPath(f, "", "", "", 842))
                     if (path.PointCount < 10) throw new InvalidDataException("Fonte sem desenho: " + n);
-                var variable = false; var loaded = "";
+                var available = false; var loaded = "";
                 // A font passes if WPF resolves a glyph typeface for it and it is Arial Black,
                 // Comic Sans MS, or its file path contains a /fontes/ folder.
                 foreach (var face in StudioFonts.WpfFont(n).GetTypefaces())
                     if (face.TryGetGlyphTypeface(out var glyph))
-                    { loaded += glyph.FontUri + ";"; if (n == "Arial Black" || n == "Comic Sans MS" || glyph.FontUri.AbsolutePath.Replace('\\', '/').IndexOf("/fontes/", StringComparison.OrdinalIgnoreCase) >= 0) { variable = true; break; } }
-                if (!variable) throw new InvalidDataException("Fonte indisponível na edição: " + n + " / " + loaded);
+                    { loaded += glyph.FontUri + ";"; if (n == "Arial Black" || n == "Comic Sans MS" || glyph.FontUri.AbsolutePath.Replace('\\', '/').IndexOf("/fontes/", StringComparison.OrdinalIgnoreCase) >= 0) { available = true; break; } }
+                if (!available) throw new InvalidDataException("Fonte indisponível na edição: " + n + " / " + loaded);
                 fonts++;
             }
             // The whole font set must pass, not just some of it.

@@ -42,9 +42,9 @@ namespace VeltaTra
             Get<ComboBox>("QuickFont").SelectedItem = "Chewy";
             Mutate(f => { if (IsTextField(f)) f.FillColor = System.Drawing.Color.CornflowerBlue.ToArgb(); }, false);
             if (names.Any(f => f.FontName != "Chewy" || f.FillColor != System.Drawing.Color.CornflowerBlue.ToArgb())) throw new InvalidDataException("Fonte/cor conjunta não aplicada.");
-            string model = Path.Combine(folder, "modelo-reutilizavel.xml");
-            _model.Save(model);
-            var loaded = PersonalizationTemplate.Load(model);
+            string modelPath = Path.Combine(folder, "modelo-reutilizavel.xml");
+            _model.Save(modelPath);
+            var loaded = PersonalizationTemplate.Load(modelPath);
             foreach (var field in loaded.Fields.Where(f => f.Kind == "Nome").Take(2))
             {
                 var original = names.First(f => f.Title == field.Title);
@@ -60,12 +60,12 @@ namespace VeltaTra
             }
             var row = new LotPersonalizationRow { Sku = "TESTE-REUSO", Marketplace = "Shopee", Route = "Personalizado" };
             var store = new PersonalizationRuleStore(Path.Combine(folder, "vinculo-sku.json"));
-            store.Set("Loja QA", row, "Personalizado", model);
+            store.Set("Loja QA", row, "Personalizado", modelPath);
             var next = new LotPersonalizationRow { Sku = row.Sku, Marketplace = "Shopee", Route = "Personalizado", Name = "Outro nome", Template = "" };
             PersonalizationClassifier.ApplyRules(new List<LotPersonalizationRow> { next }, "Loja QA", store.Read());
             // Applying the SKU rule must fill in the saved model path but keep the row's own name,
             // so reusing a model never copies the sample name.
-            if (next.Template != model || next.Name != "Outro nome") throw new InvalidDataException("Reuso de modelo copiou nome indevidamente.");
+            if (next.Template != modelPath || next.Name != "Outro nome") throw new InvalidDataException("Reuso de modelo copiou nome indevidamente.");
 
             loaded.ShowCutGuide = true;
             string visible = Path.Combine(folder, "guia-visivel.pdf"), hidden = Path.Combine(folder, "guia-oculto.pdf");
