@@ -75,16 +75,16 @@ namespace VeltaTra {
 
         void ChangeColor(bool stroke) {
             if (Selected.Length == 0 || Selected[0].Locked) return;
-            int? selected = ModernUi.PickColor(this, stroke ? Selected[0].OutlineColor : Selected[0].FillColor, stroke ? "Cor do contorno" : "Cor do texto / forma", () => StartEyedropper(stroke ? "outline" : "fill"));
-            if (selected == null) return;
+            int? picked = ModernUi.PickColor(this, stroke ? Selected[0].OutlineColor : Selected[0].FillColor, stroke ? "Cor do contorno" : "Cor do texto / forma", () => StartEyedropper(stroke ? "outline" : "fill"));
+            if (picked == null) return;
             // A zero outline width would hide the new outline colour, so it gets 1.5.
-            Mutate(f => { if (stroke) { f.OutlineColor = selected.Value; if (f.OutlineWidth == 0) f.OutlineWidth = 1.5f; } else f.FillColor = selected.Value; }, false);
+            Mutate(f => { if (stroke) { f.OutlineColor = picked.Value; if (f.OutlineWidth == 0) f.OutlineWidth = 1.5f; } else f.FillColor = picked.Value; }, false);
         }
 
         void ChangeShadowColor() {
             if (Selected.Length == 0) return;
-            int? selected = ModernUi.PickColor(this, Selected[0].ShadowColor, "Cor da camada deslocada", () => StartEyedropper("shadow"));
-            if (selected != null) Mutate(f => { f.ShadowColor = selected.Value; f.Shadow = true; }, false);
+            int? picked = ModernUi.PickColor(this, Selected[0].ShadowColor, "Cor da camada deslocada", () => StartEyedropper("shadow"));
+            if (picked != null) Mutate(f => { f.ShadowColor = picked.Value; f.Shadow = true; }, false);
         }
 
         void ResizeText(double factor) {
