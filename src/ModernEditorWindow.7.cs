@@ -25,7 +25,7 @@ internal sealed partial class ModernEditorWindow : Window {
         // with.
         Undo();
         RefreshLayers(new[] { _model.Fields.First() });
-        var originalQuickFont = _model.Fields.First().FontName;
+        var originalFont = _model.Fields.First().FontName;
         // Drawn before the font switch so its path points can be compared with the same text drawn
         // after it.
         using (var preview = PersonalizationService.TextPath(_model.Fields.First(),"João","9","anos",842))
@@ -40,14 +40,14 @@ internal sealed partial class ModernEditorWindow : Window {
         Undo();
         RefreshLayers(new[] { _model.Fields.First() });
         // Undo must restore the panel combo box as well as the field, not just the model.
-        if (_model.Fields.First().FontName != originalQuickFont || Convert.ToString(Get<ComboBox>("Font").SelectedItem) != originalQuickFont) { throw new InvalidDataException("Desfazer a fonte não restaurou os controles."); }
-        Action selectNameAndAge = delegate
+        if (_model.Fields.First().FontName != originalFont || Convert.ToString(Get<ComboBox>("Font").SelectedItem) != originalFont) { throw new InvalidDataException("Desfazer a fonte não restaurou os controles."); }
+        Action selectTwoNames = delegate
         {
-            var selectableFields=_model.Fields.Where(f=>f.Kind=="Nome").ToArray();
+            var nameFields=_model.Fields.Where(f=>f.Kind=="Nome").ToArray();
             // The second Select passes true to add to the selection, as Ctrl+click does.
-            Select(selectableFields[0],false); Select(selectableFields[1],true); Redraw();
+            Select(nameFields[0],false); Select(nameFields[1],true); Redraw();
         };
-        selectNameAndAge();
+        selectTwoNames();
         if (Selected.Length != 2 || Selected.Any(f=>f.Kind!="Nome")) { throw new InvalidDataException("Ctrl+clique não marcou somente os dois nomes."); }
         var originalAgeFont = _model.Fields.First(f=>f.Kind=="Idade").FontName;
         Get<ComboBox>("QuickFont").SelectedItem = "Chewy";
@@ -55,7 +55,7 @@ internal sealed partial class ModernEditorWindow : Window {
         if (Selected.Any(f=>f.FontName!="Chewy") || _model.Fields.First(f=>f.Kind=="Idade").FontName!=originalAgeFont) { throw new InvalidDataException("A fonte conjunta alterou campos indevidos ou deixou um nome sem alterar."); }
         ModernUi.Snapshot(this,Path.Combine(folder,"nomes-selecionados.png"));
         Undo();
-        selectNameAndAge();
+        selectTwoNames();
         var selectedNames=Selected;
         selectedNames[0].FontName="Bangers"; selectedNames[1].FontName="Chewy";
         ShowProperties();
@@ -66,13 +66,13 @@ internal sealed partial class ModernEditorWindow : Window {
         if (Selected.Any(f=>f.FontName!="Bangers")) { throw new InvalidDataException("Fonte conjunta falhou quando o primeiro nome já usava a fonte escolhida."); }
         Undo();
         // Puts both names back on the original font so the lock check starts from a known state.
-        foreach(var nameField in _model.Fields.Where(f=>f.Kind=="Nome")) { nameField.FontName=originalQuickFont; }
-        selectNameAndAge();
+        foreach(var nameField in _model.Fields.Where(f=>f.Kind=="Nome")) { nameField.FontName=originalFont; }
+        selectTwoNames();
         var lockedName=_model.Fields.First(f=>f.Kind=="Nome"); lockedName.Locked=true;
         ShowProperties(); Get<ComboBox>("QuickFont").SelectedItem="Chewy";
         // The locked name must keep its font, and exactly one unlocked selected field must take
         // Chewy.
-        if (lockedName.FontName!=originalQuickFont || Selected.Count(f=>!f.Locked && f.FontName=="Chewy")!=1) { throw new InvalidDataException("A fonte conjunta não respeitou o bloqueio da camada."); }
+        if (lockedName.FontName!=originalFont || Selected.Count(f=>!f.Locked && f.FontName=="Chewy")!=1) { throw new InvalidDataException("A fonte conjunta não respeitou o bloqueio da camada."); }
         Undo(); _model.Fields.First(f=>f.Kind=="Nome").Locked=false; RefreshLayers(new[] { _model.Fields.First() });
         if(!QaHistory()) { throw new InvalidDataException("Falha em desfazer/refazer."); }
         // Count after each step: Add gives +1, Duplicate +2, Delete +1, Undo +2, Redo +1.
@@ -112,20 +112,20 @@ internal sealed partial class ModernEditorWindow : Window {
         field.Shadow=true; field.ShadowOutlineWidth=3; field.ShadowX=4; field.ShadowY=-4; field.ShadowColor=System.Drawing.Color.FromArgb(236,78,155).ToArgb(); field.ShadowOpacity=100;
         PersonalizationService.Generate(_model,"Maria Eduarda","10","anos",Path.Combine(folder,"personalizado-com-efeitos.pdf"));
         ShowProperties(); Redraw();
-        var koalaTest=PersonalizationTemplate.Default(); string transparentImage=Path.Combine(folder,"imagem-transparente.png");
+        var sampleTemplate=PersonalizationTemplate.Default(); string transparentImage=Path.Combine(folder,"imagem-transparente.png");
         using (var transparent=new System.Drawing.Bitmap(100,100))
         using (var graphics=System.Drawing.Graphics.FromImage(transparent))
         {
             graphics.Clear(System.Drawing.Color.Transparent); graphics.FillEllipse(System.Drawing.Brushes.Coral,10,10,80,80); transparent.Save(transparentImage,System.Drawing.Imaging.ImageFormat.Png);
         }
-        koalaTest.Fields.Add(new PersonalizationField{Title="Imagem teste",Kind="Imagem",X=285,Y=270,Width=35,Height=35,Rotation=-30,ImagePath=transparentImage,Opacity=70});
-        koalaTest.Fields.Add(new PersonalizationField{Title="Forma teste",Kind="Elipse",X=285,Y=310,Width=35,Height=20,FillColor=System.Drawing.Color.Coral.ToArgb(),Shadow=true,Opacity=80});
-        PersonalizationService.Generate(koalaTest,"Teste","2","anos",Path.Combine(folder,"imagem-forma-transparencia.pdf"));
+        sampleTemplate.Fields.Add(new PersonalizationField{Title="Imagem teste",Kind="Imagem",X=285,Y=270,Width=35,Height=35,Rotation=-30,ImagePath=transparentImage,Opacity=70});
+        sampleTemplate.Fields.Add(new PersonalizationField{Title="Forma teste",Kind="Elipse",X=285,Y=310,Width=35,Height=20,FillColor=System.Drawing.Color.Coral.ToArgb(),Shadow=true,Opacity=80});
+        PersonalizationService.Generate(sampleTemplate,"Teste","2","anos",Path.Combine(folder,"imagem-forma-transparencia.pdf"));
         var portableDirectory=Path.Combine(folder,"modelo-portavel"); Directory.CreateDirectory(portableDirectory);
         // The base PDF is copied beside the model so the saved model can point to a file in its
         // own folder.
-        File.Copy(koalaTest.BasePdf,Path.Combine(portableDirectory,"base.pdf"),true); koalaTest.BasePdf=Path.Combine(portableDirectory,"base.pdf");
-        string portableModel=Path.Combine(portableDirectory,"modelo.xml"); koalaTest.Save(portableModel);
+        File.Copy(sampleTemplate.BasePdf,Path.Combine(portableDirectory,"base.pdf"),true); sampleTemplate.BasePdf=Path.Combine(portableDirectory,"base.pdf");
+        string portableModel=Path.Combine(portableDirectory,"modelo.xml"); sampleTemplate.Save(portableModel);
         // The loaded path must exist, and the XML must not store BasePdf with the absolute folder
         // path.
         if(!File.Exists(PersonalizationTemplate.Load(portableModel).BasePdf) || File.ReadAllText(portableModel).Contains("<BasePdf>"+portableDirectory)) { throw new InvalidDataException("Falha na portabilidade do modelo."); }
