@@ -137,9 +137,9 @@ internal sealed partial class ModernEditorWindow : Window {
     /// Visible fields with UnitHorizontal map to 1, other visible fields to 0, and hidden fields to
     /// 2.
     /// </summary>
-    private static int ZOrder(PersonalizationField f){return f.Visible ? (f.UnitHorizontal ? 1 : 0) : 2;}
-    private static bool Some(PersonalizationField f){ return !f.Locked; }
-    private static bool NameOnly(PersonalizationField f){ return f.Kind=="Unidade" && !f.Locked; }
+    private static int UnitMode(PersonalizationField f){return f.Visible ? (f.UnitHorizontal ? 1 : 0) : 2;}
+    private static bool IsUnlocked(PersonalizationField f){ return !f.Locked; }
+    private static bool IsUnlockedUnit(PersonalizationField f){ return f.Kind=="Unidade" && !f.Locked; }
     /// <summary>
     /// InputChanged restarts this timer on each keystroke, so Redraw runs once after typing pauses.
     /// </summary>
@@ -154,8 +154,8 @@ internal sealed partial class ModernEditorWindow : Window {
     private void Lock(){Mutate(delegate(PersonalizationField f){f.Locked=!f.Locked;},true);}
     private void Visible(){Mutate(delegate(PersonalizationField f){f.Visible=!f.Visible;},true);}
     private void Ungroup(){Mutate(delegate(PersonalizationField f){f.GroupId="";},false);}
-    private void AlignLeft(){Align(false);}
-    private void AlignRight(){Align(true);}
+    private void AlignCentersY(){Align(false);}
+    private void AlignCentersX(){Align(true);}
     /// <summary>
     /// A manual zoom turns off fit mode so a viewport resize no longer refits. Zoom is capped at 3:
     /// for example 2.8×1.2 = 3.36 becomes 3.
@@ -166,10 +166,10 @@ internal sealed partial class ModernEditorWindow : Window {
     /// </summary>
     private void ZoomOut(){_fit=false;_zoom=Math.Max(.1,_zoom/1.2);UpdateZoom();}
     private void ZoomToFit(){_fit=true;FitPage();}
-    private void NameColor(){ChangeColor(false);}
-    private void AgeColor(){ChangeColor(true);}
-    private void ContinueNameColor(){ChangeColor(false);}
-    private void ContinueAgeColor(){ChangeColor(true);}
+    private void ChangeFillColor(){ChangeColor(false);}
+    private void ChangeOutlineColor(){ChangeColor(true);}
+    private void ContinueFillColor(){ChangeColor(false);}
+    private void ContinueOutlineColor(){ChangeColor(true);}
     /// <summary>
     /// 1.1 and 1/1.1 cancel out, so Bigger then Smaller returns to the same size apart from
     /// rounding.
@@ -179,7 +179,7 @@ internal sealed partial class ModernEditorWindow : Window {
     private void QuickSize(object sender,KeyboardFocusChangedEventArgs e){ApplyQuickSize();}
     private void QuickKey(object sender,System.Windows.Input.KeyEventArgs e){ if(e.Key==Key.Return){ApplyQuickSize();e.Handled=true;} }
     private void QuickFont(object sender,SelectionChangedEventArgs e){ApplySelectedFont("QuickFont");}
-    private void FontABox(object sender,SelectionChangedEventArgs e){ApplySelectedFont("Font");}
+    private void FontBox(object sender,SelectionChangedEventArgs e){ApplySelectedFont("Font");}
     private void QuickEffect(object sender,SelectionChangedEventArgs e){ApplyQuickEffect();}
     /// <summary>
     /// _loading guards against control updates made by ShowProperties being written back into the
