@@ -84,13 +84,13 @@ namespace VeltaTra {
             var before = Snapshot(); var fields = _model.Fields.Where(IsTextField).Take(2).ToArray(); RefreshLayers(fields);
             _letterSpacing.Text = "-12"; ApplyLetterSpacing();
             if (fields.Any(f => f.LetterSpacing != -12)) throw new Exception("Espaçamento coletivo falhou.");
-            var bounds = CloneField(fields[0]); bounds.Rotation = 0; bounds.Width = 590; bounds.Height = 500; bounds.FontSize = 24; bounds.LetterSpacing = 0;
-            using (var normal = PersonalizationService.TextPath(bounds, "Maria Eduarda", "1", "anos", 842))
-            { bounds.LetterSpacing = -12;
-              using (var loose = PersonalizationService.TextPath(bounds, "Maria Eduarda", "1", "anos", 842)){
-                  var normalBox = normal.GetBounds(); var tightBox = loose.GetBounds();
-                  // The tightened text must be narrower and stay centred on bounds.X within 0.02.
-                  if (tightBox.Width >= normalBox.Width || Math.Abs((tightBox.X + tightBox.Width / 2) - bounds.X) > .02) throw new Exception("Espaçamento não aproximou ou perdeu o centro.");
+            var sample = CloneField(fields[0]); sample.Rotation = 0; sample.Width = 590; sample.Height = 500; sample.FontSize = 24; sample.LetterSpacing = 0;
+            using (var normal = PersonalizationService.TextPath(sample, "Maria Eduarda", "1", "anos", 842))
+            { sample.LetterSpacing = -12;
+              using (var tight = PersonalizationService.TextPath(sample, "Maria Eduarda", "1", "anos", 842)){
+                  var normalBox = normal.GetBounds(); var tightBox = tight.GetBounds();
+                  // The tightened text must be narrower and stay centred on sample.X within 0.02.
+                  if (tightBox.Width >= normalBox.Width || Math.Abs((tightBox.X + tightBox.Width / 2) - sample.X) > .02) throw new Exception("Espaçamento não aproximou ou perdeu o centro.");
 }}
             var path = Path.Combine(folder, "espacamento.xml"); _model.Save(path);
             if (PersonalizationTemplate.Load(path).Fields.Where(IsTextField).Take(2).Any(f => f.LetterSpacing != -12)) throw new Exception("Espaçamento não persistiu.");
@@ -148,15 +148,15 @@ namespace VeltaTra {
                 // Height is capped at 2000 and width keeps the aspect ratio. Example: 3000×4500
                 // gives h=2000 and w=round(3000*2000/4500)=1333.
                 int h=Math.Min(2000,source.Height), w=(int)Math.Round(source.Width*(double)h/source.Height);
-                using (var orange = new Bitmap(w,h,PixelFormat.Format32bppArgb)) {
+                using (var flattened = new Bitmap(w,h,PixelFormat.Format32bppArgb)) {
                 // The white background makes transparent parts of the source end up with alpha 0
                 // under the darkness rule.
-                using (var g = Graphics.FromImage(orange)) { g.Clear(Color.White); g.DrawImage(source,0,0,w,h); }
-                var data = orange.LockBits(new System.Drawing.Rectangle(0,0,w,h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                using (var g = Graphics.FromImage(flattened)) { g.Clear(Color.White); g.DrawImage(source,0,0,w,h); }
+                var data = flattened.LockBits(new System.Drawing.Rectangle(0,0,w,h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 // Rows are copied one at a time because Stride can exceed w*4. The array is packed
                 // at exactly w*4 bytes per row for BitmapSource.Create.
                 var pixels = new byte[w*h*4]; try { for(int y=0;y<h;y++) Marshal.Copy(IntPtr.Add(data.Scan0,y*data.Stride),pixels,y*w*4,w*4); }
-                finally { orange.UnlockBits(data); }
+                finally { flattened.UnlockBits(data); }
                 for(int i=0;i<pixels.Length;i+=4){ int blue=pixels[i], green=pixels[i+1], red=pixels[i+2];
                     // A pixel whose red exceeds both green and blue by more than 45 becomes fully
                     // transparent. Any other pixel gets an alpha equal to its darkness, scaled by
@@ -184,7 +184,7 @@ namespace VeltaTra {
         void AdjustCutGuide() {
             if (_cutGuide == null) { Status("Carregue primeiro um molde de corte em PNG."); return; }
             // Sliders change the model live, so these values are what Cancel restores.
-            float ox=_model.CutGuideX,oy=_model.CutGuideY,os=_model.CutGuideScale,or=_model.CutGuideRotation,oo=_model.CutGuideOpacity; bool show=_model.ShowCutGuide;
+            float oldX=_model.CutGuideX,oldY=_model.CutGuideY,oldScale=_model.CutGuideScale,oldRotation=_model.CutGuideRotation,oldOpacity=_model.CutGuideOpacity; bool oldShow=_model.ShowCutGuide;
             var dialog = new Window { Title = "Alinhar molde de corte", Owner = this, Width = 450, Height = 590, WindowStartupLocation = WindowStartupLocation.CenterOwner }; ModernUi.Apply(dialog);
             var body = new StackPanel { Margin = new Thickness(22) }; dialog.Content = new ScrollViewer { Content = body, Background = ModernUi.Brush("#F4F6FA"), VerticalScrollBarVisibility = ScrollBarVisibility.Auto }; body.Children.Add(ModernUi.Text("Molde de corte", 22, "#17243C")); body.Children.Add(ModernUi.Text("Confira se este molde corresponde à arte. Estes ajustes não alteram o PDF nem a impressão.", 12, "#69788E"));
             Action<string,double,double,double,Action<double>> add = (title,min,max,value,change)=>{ var l=ModernUi.Text($"{title}: {value:0.0}",13,"#17243C"); l.Margin=new Thickness(0,14,0,4); body.Children.Add(l);
@@ -196,7 +196,7 @@ namespace VeltaTra {
             add("Horizontal (mm)",-100,100,-_model.CutGuideY/2.83465,v=>_model.CutGuideY=(float)(-v*2.83465)); add("Vertical (mm)",-100,100,_model.CutGuideX/2.83465,v=>_model.CutGuideX=(float)(v*2.83465));
             add("Tamanho (%)",25,200,_model.CutGuideScale,v=>_model.CutGuideScale=(float)v); add("Rotação (graus)",-180,180,_model.CutGuideRotation,v=>_model.CutGuideRotation=(float)v); add("Visibilidade (%)",0,100,_model.CutGuideOpacity,v=>_model.CutGuideOpacity=(float)v);
             body.Children.Add(ModernUi.Button("Salvar alinhamento no modelo", () => dialog.DialogResult = true, true)); body.Children.Add(ModernUi.Button("Cancelar", () => dialog.DialogResult = false, false));
-            if (dialog.ShowDialog()==true){ _dirty=true; Status("Alinhamento definido. Use Salvar modelo para guardar o molde e os ajustes."); } else { _model.CutGuideX=ox;_model.CutGuideY=oy;_model.CutGuideScale=os;_model.CutGuideRotation=or;_model.CutGuideOpacity=oo;_model.ShowCutGuide=show; }
+            if (dialog.ShowDialog()==true){ _dirty=true; Status("Alinhamento definido. Use Salvar modelo para guardar o molde e os ajustes."); } else { _model.CutGuideX=oldX;_model.CutGuideY=oldY;_model.CutGuideScale=oldScale;_model.CutGuideRotation=oldRotation;_model.CutGuideOpacity=oldOpacity;_model.ShowCutGuide=oldShow; }
             Redraw();
         }
         void StartEyedropper(string target) {
