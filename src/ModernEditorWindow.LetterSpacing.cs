@@ -122,7 +122,7 @@ namespace VeltaTra {
             _page.PreviewMouseLeftButtonDown += (_, e) => {
                 if (_pickPixels == null) return;
                 // The target is read first because StopEyedropper clears _pickTarget.
-                var p = e.GetPosition(_page); var color = SampleArt(p); var target = _pickTarget; StopEyedropper(); e.Handled = true;
+                var color = SampleArt(e.GetPosition(_page)); var target = _pickTarget; StopEyedropper(); e.Handled = true;
                 // An outline with zero width gets 1.5 so the picked colour shows; picking a shadow
                 // colour also turns the shadow on.
                 if (color != null) Mutate(f => { if (target == "outline") { f.OutlineColor = color.Value; if (f.OutlineWidth == 0) f.OutlineWidth = 1.5f; } else if (target == "shadow") { f.ShadowColor = color.Value; f.Shadow = true; } else f.FillColor = color.Value; }, false);

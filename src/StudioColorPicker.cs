@@ -67,10 +67,10 @@ namespace VeltaTra
             };
             Action<Color> setState = color =>
             {
-                var rgb = System.Drawing.Color.FromArgb(color.R, color.G, color.B); var picked = rgb.GetHue();
+                var rgb = System.Drawing.Color.FromArgb(color.R, color.G, color.B);
                 var pickedMax = Math.Max(rgb.R, Math.Max(rgb.G, rgb.B)) / 255d;
                 var pickedMin = Math.Min(rgb.R, Math.Min(rgb.G, rgb.B)) / 255d;
-                hue = picked; saturation = pickedMax == 0 ? 0 : (pickedMax - pickedMin) / pickedMax;
+                hue = rgb.GetHue(); saturation = pickedMax == 0 ? 0 : (pickedMax - pickedMin) / pickedMax;
                 // Setting the slider under the flag stops `ValueChanged` from overwriting the hex
                 // text with a rounded HSV round-trip.
                 updating = true; brightness.Value = pickedMax * 100; updating = false;
