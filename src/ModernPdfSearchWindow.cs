@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Forms = System.Windows.Forms;
 namespace VeltaTra
 {
     internal sealed class ModernPdfSearchWindow : Window
@@ -111,7 +110,7 @@ namespace VeltaTra
             if (_lastPreviewPath == selected.Path && _lastPreview != null) { _preview.Source = _lastPreview; return; }
             try
             {
-                System.Windows.Media.Imaging.BitmapSource image = await Task.Run<System.Windows.Media.Imaging.BitmapSource>(() => ModernUi.PdfWork<System.Windows.Media.Imaging.BitmapSource>(delegate
+                BitmapSource image = await Task.Run<BitmapSource>(() => ModernUi.PdfWork<BitmapSource>(delegate
                 {
                     // Skips rendering entirely if another selection arrived before this worker
                     // started.
