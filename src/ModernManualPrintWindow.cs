@@ -444,8 +444,7 @@ namespace VeltaTra
                         // A failed row stays unsent and is retried on the next run. Yes goes on to
                         // the next row, No stops and leaves the remaining rows as they were.
                         row.Status="Falhou";
-                        MessageBoxResult r=MessageBox.Show(this,row.Name+": "+ex.Message+"\nContinuar com os próximos PDFs? Este arquivo pode ter sido enviado parcialmente; confira a fila antes de reenviá-lo.","Falha no envio",MessageBoxButton.YesNo,MessageBoxImage.Warning);
-                        if(r==MessageBoxResult.Yes) continue;
+                        if(MessageBox.Show(this,row.Name+": "+ex.Message+"\nContinuar com os próximos PDFs? Este arquivo pode ter sido enviado parcialmente; confira a fila antes de reenviá-lo.","Falha no envio",MessageBoxButton.YesNo,MessageBoxImage.Warning)==MessageBoxResult.Yes) continue;
                         break;
                     }
                     // Logging has its own try so that a history failure never marks a sent row as
@@ -482,8 +481,7 @@ namespace VeltaTra
             bool blocked=false; try { _items[1].Copies=0; } catch(ArgumentOutOfRangeException) { blocked=true; }
             if(!blocked) throw new InvalidDataException("Quantidade zero aceita.");
             _items.Clear();
-            ManualRow lower=new ManualRow{Path=pdf,Pages=1,Copies=20};
-            _items.Add(lower);
+            _items.Add(new ManualRow{Path=pdf,Pages=1,Copies=20});
             _status.Text="Simulação visual. Nenhum trabalho foi enviado para impressoras.";
             return "manual_split=OK\nmanual_quantity_validation=OK\n";
         }
