@@ -98,7 +98,7 @@ namespace VeltaTra
                     current = new SeparationOrder { Position = int.Parse(order.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), UpsellerId = id, Page = line.Page };
                     continue;
                 }
-                if (current == null || IsInfrastructureLine(value)) continue;
+                if (current == null || IsPageFurniture(value)) continue;
                 // The ID may wrap across spaces in the PDF, so all whitespace is removed.
                 if (string.IsNullOrWhiteSpace(current.OrderId))
                 {
@@ -221,12 +221,12 @@ namespace VeltaTra
             if (value.HasValue) return value;
             value = FirstExplicitUnits(announcement, true);
             if (value.HasValue) return value;
-            string normalizedSku = sku ?? string.Empty;
-            if (Regex.IsMatch(normalizedSku, @"\b(?:maleta|milk|cone|cachepot|porta[\s-]*guardanapo)\b", RegexOptions.IgnoreCase))
+            string skuText = sku ?? string.Empty;
+            if (Regex.IsMatch(skuText, @"\b(?:maleta|milk|cone|cachepot|porta[\s-]*guardanapo)\b", RegexOptions.IgnoreCase))
             {
-                Match capacity = Regex.Match(normalizedSku, @"(?<!\d)(\d{1,3})\s*\)?\s*$");
-                int items;
-                if (capacity.Success && int.TryParse(capacity.Groups[1].Value, out items) && items > 0 && items <= 100) return items;
+                Match capacity = Regex.Match(skuText, @"(?<!\d)(\d{1,3})\s*\)?\s*$");
+                int units;
+                if (capacity.Success && int.TryParse(capacity.Groups[1].Value, out units) && units > 0 && units <= 100) return units;
             }
             return null;
         }
@@ -255,7 +255,7 @@ namespace VeltaTra
         /// Page furniture: title, order-count summary, URLs, "1/3" counters and "dd/mm/yyyy hh:mm"
         /// stamps. Without this filter, such a line right after a header would become the order ID.
         /// </summary>
-        private static bool IsInfrastructureLine(string line)
+        private static bool IsPageFurniture(string line)
         {
             if (Regex.IsMatch(line, @"^PL\d+$", RegexOptions.IgnoreCase)) return true;
             if (line.StartsWith("Lista de Se", StringComparison.OrdinalIgnoreCase)) return true;
@@ -274,9 +274,9 @@ namespace VeltaTra
         /// </summary>
         internal static string Normalize(string value)
         {
-            string withoutAccents = Clean(value).Normalize(NormalizationForm.FormD);
+            string decomposed = Clean(value).Normalize(NormalizationForm.FormD);
             StringBuilder builder = new StringBuilder();
-            foreach (char character in withoutAccents)
+            foreach (char character in decomposed)
             {
                 if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(character) != System.Globalization.UnicodeCategory.NonSpacingMark && char.IsLetterOrDigit(character)) builder.Append(char.ToLowerInvariant(character));
             }
