@@ -222,11 +222,11 @@ namespace VeltaTra
                 }
 
                 // Only records accepted by CountsInTotals enter the labels, ranking and grid.
-                List<PrintRecord> total = _records.Where(PrintHistoryService.CountsInTotals).ToList();
+                List<PrintRecord> counted = _records.Where(PrintHistoryService.CountsInTotals).ToList();
                 // Category names are compared exactly and with case. Records in any other category
                 // do not count as production or waste.
-                int production = total.Where(delegate(PrintRecord record) { return record.Category == "Producao"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
-                int waste = total.Where(delegate(PrintRecord record) { return record.Category == "Desperdicio"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
+                int production = counted.Where(delegate(PrintRecord record) { return record.Category == "Producao"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
+                int waste = counted.Where(delegate(PrintRecord record) { return record.Category == "Desperdicio"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
                 int sum = production + waste;
                 // An empty period gives 0 rather than NaN from 0/0. Example: 270 production and 30
                 // waste give 30 / 300 * 100 = 10.00%.
@@ -234,18 +234,17 @@ namespace VeltaTra
                 _totalsLabel.Text = string.Format("Produção: {0:N0}   |   Desperdício: {1:N0}   |   Total: {2:N0} folhas   |   Índice: {3:N2}%", production, waste, sum, wastePercent);
 
                 // Built from every store, so this label ignores the store selection.
-                List<PrintRecord> allTotal = _allRecords.Where(PrintHistoryService.CountsInTotals).ToList();
-                int allProduction = allTotal.Where(delegate(PrintRecord record) { return record.Category == "Producao"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
-                int allWaste = allTotal.Where(delegate(PrintRecord record) { return record.Category == "Desperdicio"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
+                List<PrintRecord> allCounted = _allRecords.Where(PrintHistoryService.CountsInTotals).ToList();
+                int allProduction = allCounted.Where(delegate(PrintRecord record) { return record.Category == "Producao"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
+                int allWaste = allCounted.Where(delegate(PrintRecord record) { return record.Category == "Desperdicio"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
                 _allStoresLabel.Text = string.Format("Todas as lojas no período: {0:N0} folhas | Produção {1:N0} | Desperdício {2:N0}", allProduction + allWaste, allProduction, allWaste);
-                List<ProductTypeRanking> ranking = PrintHistoryService.BuildProductTypeRanking(total);
-                _rankingLabel.Text = "Ranking de modelos: " + PrintHistoryService.FormatProductTypeRanking(ranking);
+                _rankingLabel.Text = "Ranking de modelos: " + PrintHistoryService.FormatProductTypeRanking(PrintHistoryService.BuildProductTypeRanking(counted));
 
                 _grid.Rows.Clear();
                 // One row per calendar day and store name, with the tab keeping the two parts
                 // apart in the key. Store names are grouped with case here. Rows are ordered by
                 // each group's earliest timestamp.
-                foreach (var group in total.GroupBy(delegate(PrintRecord record) { return record.CreatedAt.Date.ToString("yyyy-MM-dd") + "\t" + record.StoreName; }).OrderBy(delegate(IGrouping<string, PrintRecord> group) { return group.Min(delegate(PrintRecord item) { return item.CreatedAt; }); }))
+                foreach (var group in counted.GroupBy(delegate(PrintRecord record) { return record.CreatedAt.Date.ToString("yyyy-MM-dd") + "\t" + record.StoreName; }).OrderBy(delegate(IGrouping<string, PrintRecord> group) { return group.Min(delegate(PrintRecord item) { return item.CreatedAt; }); }))
                 {
                     // All records in a group share the date and store name, so the first one
                     // supplies both cells.
@@ -311,9 +310,9 @@ namespace VeltaTra
                         }
                         // Recomputed from _allRecords, so the remaining sections cover all stores
                         // whatever store is selected.
-                        List<PrintRecord> allTotal = _allRecords.Where(PrintHistoryService.CountsInTotals).ToList();
-                        int allProduction = allTotal.Where(delegate(PrintRecord record) { return record.Category == "Producao"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
-                        int allWaste = allTotal.Where(delegate(PrintRecord record) { return record.Category == "Desperdicio"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
+                        List<PrintRecord> allCounted = _allRecords.Where(PrintHistoryService.CountsInTotals).ToList();
+                        int allProduction = allCounted.Where(delegate(PrintRecord record) { return record.Category == "Producao"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
+                        int allWaste = allCounted.Where(delegate(PrintRecord record) { return record.Category == "Desperdicio"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
                         writer.WriteLine();
                         writer.WriteLine("Resumo total de todas as lojas no periodo");
                         writer.WriteLine("Producao;Desperdicio;Total");
@@ -325,7 +324,7 @@ namespace VeltaTra
                         // Store names that differ only in case share one group, and a null name
                         // groups as empty. Groups are sorted by name in the current culture,
                         // ignoring case.
-                        foreach (var group in allTotal.GroupBy(delegate(PrintRecord record) { return record.StoreName ?? string.Empty; }, StringComparer.OrdinalIgnoreCase).OrderBy(delegate(IGrouping<string, PrintRecord> group) { return group.Key; }, StringComparer.CurrentCultureIgnoreCase))
+                        foreach (var group in allCounted.GroupBy(delegate(PrintRecord record) { return record.StoreName ?? string.Empty; }, StringComparer.OrdinalIgnoreCase).OrderBy(delegate(IGrouping<string, PrintRecord> group) { return group.Key; }, StringComparer.CurrentCultureIgnoreCase))
                         {
                             int storeProduction = group.Where(delegate(PrintRecord record) { return record.Category == "Producao"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
                             int storeWaste = group.Where(delegate(PrintRecord record) { return record.Category == "Desperdicio"; }).Sum(delegate(PrintRecord record) { return record.Sheets; });
