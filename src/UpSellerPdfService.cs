@@ -250,17 +250,13 @@ namespace VeltaTra
                         .ToList();
                     int quantity;
                     int.TryParse(quantityLine.TextBetween(530, 570), out quantity);
-                    string position = JoinColumn(itemRows, 34, 63);
-                    string order = JoinColumn(itemRows, 63, 168);
-                    string announcement = JoinColumn(itemRows, 174, 414);
-                    string sku = JoinColumn(itemRows, 414, 530);
                     rows.Add(new CompactSeparationRow
                     {
                         Page = pageIndex + 1,
-                        Position = position,
-                        Order = order,
-                        Announcement = announcement,
-                        Sku = sku,
+                        Position = JoinColumn(itemRows, 34, 63),
+                        Order = JoinColumn(itemRows, 63, 168),
+                        Announcement = JoinColumn(itemRows, 174, 414),
+                        Sku = JoinColumn(itemRows, 414, 530),
                         Quantity = quantity
                     });
                 }
