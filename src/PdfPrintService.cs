@@ -12,7 +12,7 @@ namespace VeltaTra
     /// </summary>
     internal static class PdfPrintService
     {
-        private const int Annotations = 0x01, Printing = 0x800;
+        internal const int Annotations = 0x01, Printing = 0x800;
 
         public static int GetPageCount(string pdfPath)
         {

@@ -360,8 +360,8 @@ namespace VeltaTra
                 using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
                 {
                     graphics.Clear(System.Drawing.Color.White);
-                    // Flag 1 (FPDF_ANNOT) also draws annotations.
-                    using (System.Drawing.Bitmap rendered = PdfPrintService.RenderPage(page, bitmapWidth, bitmapHeight, normalizedRotation / 90, 1)) graphics.DrawImage(rendered, left, top, bitmapWidth, bitmapHeight);
+                    // FPDF_ANNOT also draws annotations.
+                    using (System.Drawing.Bitmap rendered = PdfPrintService.RenderPage(page, bitmapWidth, bitmapHeight, normalizedRotation / 90, PdfPrintService.Annotations)) graphics.DrawImage(rendered, left, top, bitmapWidth, bitmapHeight);
                 }
                 return bitmap;
             }
